@@ -1,0 +1,217 @@
+using System.Windows;
+using System.Windows.Forms;
+using LORRINIA.UI.Pages;
+using LORRINIA.UI.Services;
+using Forms = System.Windows.Forms;
+using Drawing = System.Drawing;
+
+namespace LORRINIA.UI;
+
+/// <summary>
+/// Aplicación principal de LORRINIA UI
+/// </summary>
+public partial class App : System.Windows.Application
+{
+    private System.Windows.Forms.NotifyIcon? notifyIcon;
+    private MainWindow? mainWindow;
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        // Starts the tray icon before the main window, so the icon exists even if window creation
+        // fails.
+        base.OnStartup(e);
+
+        // Inicializar system tray
+        InitializeSystemTray();
+
+        // Crear y mostrar ventana principal minimalista
+        mainWindow = new MainWindow();
+        mainWindow.Show();
+    }
+
+    /// <summary>
+    /// Inicializa el icono del system tray
+    /// </summary>
+    private void InitializeSystemTray()
+    {
+        // The icon stays visible for the whole session. It is removed only by the Dispose calls in
+        // the exit handler and in OnExit.
+        notifyIcon = new System.Windows.Forms.NotifyIcon
+        {
+            Icon = CreateDefaultIcon(),
+            Text = "LORRINIA - Protegido",
+            Visible = true
+        };
+
+        // Crear menú contextual
+        var contextMenu = new System.Windows.Forms.ContextMenuStrip();
+
+        // Estado actual
+        var statusItem = new System.Windows.Forms.ToolStripMenuItem("🛡️ Estado: Protegido")
+        {
+            Enabled = false
+        };
+        // Builds the bold font from the item's current font, so the family and size stay the same
+        // as the other menu entries.
+        statusItem.Font = new System.Drawing.Font(statusItem.Font, System.Drawing.FontStyle.Bold);
+        contextMenu.Items.Add(statusItem);
+        contextMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
+
+        // Abrir LORRINIA (escanear)
+        var scanItem = new System.Windows.Forms.ToolStripMenuItem("🔍 Escanear...");
+        // Both the scan entry and a double click open the main window, and ShowMainWindow always
+        // lands on Dashboard.
+        scanItem.Click += (s, args) => ShowMainWindow();
+        contextMenu.Items.Add(scanItem);
+
+        // Cuarentena
+        var quarantineItem = new System.Windows.Forms.ToolStripMenuItem("🗂️ Cuarentena...");
+        // WinForms menu clicks pass plain EventArgs, so a new RoutedEventArgs is built to reuse
+        // the WPF-style handlers.
+        quarantineItem.Click += (s, args) => MenuQuarantine_Click(s, new RoutedEventArgs());
+        contextMenu.Items.Add(quarantineItem);
+        contextMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
+
+        // Configuración
+        var settingsItem = new System.Windows.Forms.ToolStripMenuItem("⚙️ Configuración...");
+        settingsItem.Click += (s, args) => MenuSettings_Click(s, new RoutedEventArgs());
+        contextMenu.Items.Add(settingsItem);
+
+        // Acerca de
+        var aboutItem = new System.Windows.Forms.ToolStripMenuItem("ℹ️ Acerca de...");
+        aboutItem.Click += (s, args) => MenuAbout_Click(s, new RoutedEventArgs());
+        contextMenu.Items.Add(aboutItem);
+        contextMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
+
+        // Salir
+        var exitItem = new System.Windows.Forms.ToolStripMenuItem("❌ Salir");
+        exitItem.Click += (s, args) => MenuExit_Click(s, new RoutedEventArgs());
+        contextMenu.Items.Add(exitItem);
+
+        // Without this assignment a right click on the icon shows no menu.
+        notifyIcon.ContextMenuStrip = contextMenu;
+
+        // Doble clic para abrir ventana principal
+        notifyIcon.DoubleClick += (s, args) => ShowMainWindow();
+    }
+
+    /// <summary>
+    /// Muestra la ventana principal
+    /// </summary>
+    private void ShowMainWindow()
+    {
+        // MainWindow cancels its own close and only hides, so this instance normally survives. The
+        // null check covers only a window that was never created.
+        if (mainWindow == null)
+        {
+            mainWindow = new MainWindow();
+        }
+
+        // Show alone does not restore a minimized window. WindowState brings it back to normal
+        // size and Activate brings it to the front.
+        mainWindow.Show();
+        mainWindow.WindowState = WindowState.Normal;
+        mainWindow.Activate();
+        // Por defecto, ir al Dashboard
+        mainWindow.NavigateTo("Dashboard");
+    }
+
+    /// <summary>
+    /// Limpia recursos al cerrar la aplicación
+    /// </summary>
+    protected override void OnExit(ExitEventArgs e)
+    {
+        // Disposing the icon removes it from the notification area. Without this, a stale icon can
+        // stay there until the mouse passes over it.
+        notifyIcon?.Dispose();
+        base.OnExit(e);
+    }
+
+    #region Event Handlers del Menú
+
+    private void MenuScan_Click(object sender, RoutedEventArgs e)
+    {
+        ShowMainWindow();
+    }
+
+    /// <summary>
+    /// Each call opens a separate QuarantineWindow, so several can be open at once.
+    /// </summary>
+    private void MenuQuarantine_Click(object sender, RoutedEventArgs e)
+    {
+        // Abrir ventana de cuarentena
+        var quarantineWindow = new QuarantineWindow();
+        quarantineWindow.Show();
+    }
+
+    private void MenuSettings_Click(object sender, RoutedEventArgs e)
+    {
+        System.Windows.MessageBox.Show(
+            "Configuración - Próximamente disponible",
+            "LORRINIA - Configuración",
+            MessageBoxButton.OK,
+            MessageBoxImage.Information);
+    }
+
+    private void MenuAbout_Click(object sender, RoutedEventArgs e)
+    {
+        System.Windows.MessageBox.Show(
+            "LORRINIA Windows Antivirus\n" +
+            "Versión 0.1.0 MVP\n\n" +
+            "Sprint 3: Interfaz de Usuario Minimalista\n\n" +
+            "© 2025 LORRINIA Team",
+            "Acerca de LORRINIA",
+            MessageBoxButton.OK,
+            MessageBoxImage.Information);
+    }
+
+    /// <summary>
+    /// Closing the main window only hides it, so this confirmed exit is the only shown path that
+    /// ends the application.
+    /// </summary>
+    private void MenuExit_Click(object sender, RoutedEventArgs e)
+    {
+        // The default button is No, so pressing Enter does not leave the system unprotected.
+        var result = System.Windows.MessageBox.Show(
+            "¿Estás seguro de que deseas cerrar LORRINIA?\n\nTu sistema quedará desprotegido.",
+            "Confirmar Salida",
+            MessageBoxButton.YesNo,
+            MessageBoxImage.Warning,
+            MessageBoxResult.No);
+
+        if (result == MessageBoxResult.Yes)
+        {
+            // The icon is disposed before Shutdown so it disappears at once. OnExit disposes it
+            // again through the null-conditional call.
+            notifyIcon?.Dispose();
+            System.Windows.Application.Current.Shutdown();
+        }
+    }
+
+    #endregion
+
+    #region Métodos Auxiliares
+
+    /// <summary>
+    /// Crea un icono por defecto
+    /// </summary>
+    private System.Drawing.Icon CreateDefaultIcon()
+    {
+        // Draws a 16x16 bitmap, the small-icon size used in the notification area.
+        using var bitmap = new System.Drawing.Bitmap(16, 16);
+        using var graphics = System.Drawing.Graphics.FromImage(bitmap);
+        graphics.Clear(System.Drawing.Color.FromArgb(40, 167, 69)); // Verde
+
+        // Dibujar escudo simple
+        using var font = new System.Drawing.Font("Arial", 7, System.Drawing.FontStyle.Bold);
+        using var brush = new System.Drawing.SolidBrush(System.Drawing.Color.White);
+        graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+        graphics.DrawString("AV", font, brush, new System.Drawing.PointF(1, 2));
+
+        // GetHicon creates a separate icon handle, so the bitmap can be disposed when this method
+        // returns.
+        return System.Drawing.Icon.FromHandle(bitmap.GetHicon());
+    }
+
+    #endregion
+}

@@ -1,0 +1,17 @@
+using System.Collections.Concurrent;
+
+namespace TalnoVia;
+
+public enum ScanPriority { Low, Medium, High }
+
+public interface IScanQueue
+{
+    void Enqueue(string filePath, ScanPriority priority);
+    (string filePath, ScanPriority priority) Dequeue();
+    int Count { get; }
+    void Clear();
+    /// <summary>
+    /// Drops any cached result for one path so its next scan is not skipped.
+    /// </summary>
+    void InvalidateCache(string filePath);
+}
