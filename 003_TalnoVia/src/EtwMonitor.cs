@@ -1,3 +1,11 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using System.Security.Principal;
+using Microsoft.Win32;
+using Microsoft.Diagnostics.Tracing.Etlx;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Management;
 using Microsoft.Diagnostics.Tracing;
 using Microsoft.Diagnostics.Tracing.Parsers;
@@ -5,6 +13,31 @@ using Microsoft.Diagnostics.Tracing.Session;
 using Serilog;
 
 namespace TalnoVia;
+
+/// <summary>
+/// Clase de evidencia del evento (Hard / Soft).
+/// </summary>
+public enum EvidenceClass
+{
+    /// <summary>
+    /// Hard and Soft are the only two classes; anything not Hard is treated as Soft.
+    /// </summary>
+    Hard,
+    Soft
+}
+
+public interface IEtwMonitor
+{
+    void Start(CancellationToken cancellationToken);
+    void Stop();
+    bool IsRunning { get; }
+    event EventHandler<BehaviorThreatEvent>? ThreatDetected;
+
+    /// <summary>
+    /// Avisa de un renombrado de archivo entre paths.
+    /// </summary>
+    void NotifyFileRenamed(string oldPath, string newPath);
+}
 
 /// <summary>
 /// Monitor de bajo nivel de procesos y archivos.
@@ -476,9 +509,13 @@ public class EtwMonitor : IEtwMonitor, IDisposable
 
     private static bool IsElevated()
     {
-        using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
-        var principal = new System.Security.Principal.WindowsPrincipal(identity);
-        return principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+        try
+        {
+            using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+            var principal = new System.Security.Principal.WindowsPrincipal(identity);
+            return principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+        }
+        catch { return false; /* fuera de Windows no hay tokens de Windows */ }
     }
 
     private static string? TryGetString(TraceEvent data, string field)

@@ -7,7 +7,7 @@ public enum ScanPriority { Low, Medium, High }
 public interface IScanQueue
 {
     void Enqueue(string filePath, ScanPriority priority);
-    (string filePath, ScanPriority priority) Dequeue();
+    (string? FilePath, ScanPriority Priority) Dequeue();
     int Count { get; }
     void Clear();
     /// <summary>

@@ -187,7 +187,7 @@ public class RealtimeStatusServer : IDisposable
         }
     }
 
-    private string ProcessRequest(string request)
+    internal string ProcessRequest(string request)
     {
         try
         {
@@ -256,7 +256,7 @@ public class RealtimeStatusServer : IDisposable
                         reasons      = p.Reasons,
                         blocked_at   = p.BlockedAt,
                         hash         = p.FileHash,
-                        evidence     = EvidenceClassifier.Classify(p) == TalnoVia.EvidenceClassifier.Level.Hard ? "hard" : "soft",
+                        evidence     = EvidenceClassifier.Classify(p) == EvidenceClass.Hard ? "hard" : "soft",
                         was_observed = EvidenceClassifier.WasObserved(p)
                     });
                     return JsonSerializer.Serialize(new
