@@ -425,12 +425,3 @@ public partial class ScanPage : Page
     }
 }
 
-public class ScanHistoryItem
-{
-    public string DateTime { get; set; } = "";
-    public string ScanType { get; set; } = "";
-    public string Path { get; set; } = "";
-    public int FilesScanned { get; set; }
-    public int ThreatsFound { get; set; }
-    public string Status { get; set; } = "";
-}

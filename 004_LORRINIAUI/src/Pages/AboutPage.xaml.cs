@@ -93,7 +93,7 @@ public partial class AboutPage : Page
 
         // El nombre de titular del instalador tiene prioridad sobre el
         // nombre de la licencia; si no hay ninguno se usa el usuario de Windows.
-        var (installerName, _) = license.ReadInstallerPersonalData();
+        var (_, _, installerName) = license.ReadInstallerPersonalData();
         // Blank or whitespace-only names are skipped, so the line always shows some name, falling
         // back to the Windows account.
         var displayName = !string.IsNullOrWhiteSpace(installerName)

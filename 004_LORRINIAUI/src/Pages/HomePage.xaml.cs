@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using LORRINIA.Services;
 using LORRINIA.UI.Services;
 
 namespace LORRINIA.UI.Pages

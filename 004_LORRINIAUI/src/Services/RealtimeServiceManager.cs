@@ -4,7 +4,6 @@ using System.IO.Pipes;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using LORRINIA.UI.Core;
 
 namespace LORRINIA.UI.Services;
 

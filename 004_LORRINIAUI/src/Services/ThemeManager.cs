@@ -5,8 +5,6 @@ using Microsoft.Win32;
 
 namespace LORRINIA.UI.Services
 {
-    public enum AppTheme { Light, Dark }
-
     /// <summary>
     /// Cambia el tema de la app intercambiando el ResourceDictionary de Styles/Theme.*.xaml,
     /// y lo persiste en %APPDATA%\LORRINIA\theme.txt. No requiere librerías de terceros porque

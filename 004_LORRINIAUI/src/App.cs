@@ -15,11 +15,15 @@ public partial class App : System.Windows.Application
     private System.Windows.Forms.NotifyIcon? notifyIcon;
     private MainWindow? mainWindow;
 
+    /// <summary>La aplicación en ejecución (para las acciones de las notificaciones).</summary>
+    public static App? AppInstance { get; private set; }
+
     protected override void OnStartup(StartupEventArgs e)
     {
         // Starts the tray icon before the main window, so the icon exists even if window creation
         // fails.
         base.OnStartup(e);
+        AppInstance = this;
 
         // Inicializar system tray
         InitializeSystemTray();
@@ -96,9 +100,14 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
+    /// Muestra la ventana principal en la página de Cuarentena
+    /// </summary>
+    public void ShowQuarantinePage() => ShowMainWindow("Quarantine");
+
+    /// <summary>
     /// Muestra la ventana principal
     /// </summary>
-    private void ShowMainWindow()
+    private void ShowMainWindow(string pageName = "Dashboard")
     {
         // MainWindow cancels its own close and only hides, so this instance normally survives. The
         // null check covers only a window that was never created.
@@ -113,7 +122,7 @@ public partial class App : System.Windows.Application
         mainWindow.WindowState = WindowState.Normal;
         mainWindow.Activate();
         // Por defecto, ir al Dashboard
-        mainWindow.NavigateTo("Dashboard");
+        mainWindow.NavigateTo(pageName);
     }
 
     /// <summary>
