@@ -18,12 +18,39 @@ public partial class App : System.Windows.Application
     /// <summary>La aplicación en ejecución (para las acciones de las notificaciones).</summary>
     public static App? AppInstance { get; private set; }
 
-    protected override void OnStartup(StartupEventArgs e)
+    /// <summary>Revalidación periódica de la licencia (cada 24h).</summary>
+    private System.Windows.Threading.DispatcherTimer? licenseTimer;
+
+    protected override async void OnStartup(StartupEventArgs e)
     {
         // Starts the tray icon before the main window, so the icon exists even if window creation
         // fails.
         base.OnStartup(e);
         AppInstance = this;
+
+        // Tema guardado, antes de construir la primera ventana
+        ThemeManager.ApplySaved();
+
+        // Licencia: con la evaluación vencida (en gracia o del todo) se decide antes de abrir nada
+        var license = LicenseService.Instance;
+        await license.InitializeAsync();
+        if (license.IsInTrialGrace || license.IsTrialFullyExpired)
+        {
+            // El diálogo es la única ventana: que al cerrarlo no se apague la aplicación
+            var shutdownMode = ShutdownMode;
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            var trialWindow = new TrialExpiredWindow();
+            trialWindow.ShowDialog();
+            if (!trialWindow.LicenseActivated && !trialWindow.ContinueWithoutLicense)
+            {
+                Shutdown();
+                return;
+            }
+            ShutdownMode = shutdownMode;
+        }
+
+        // Protección en tiempo real del programa, si quedó activada en la configuración
+        RestoreRealtimeProtection();
 
         // Inicializar system tray
         InitializeSystemTray();
@@ -31,6 +58,34 @@ public partial class App : System.Windows.Application
         // Crear y mostrar ventana principal minimalista
         mainWindow = new MainWindow();
         mainWindow.Show();
+
+        licenseTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromHours(24) };
+        licenseTimer.Tick += async (_, _) => await RevalidateLicenseAsync();
+        licenseTimer.Start();
+        await RevalidateLicenseAsync();
+    }
+
+    /// <summary>
+    /// Revalida la licencia en línea (el servicio omite la consulta si la última tiene menos de
+    /// 23h) y repinta el chip de licencia de la ventana principal.
+    /// </summary>
+    private async Task RevalidateLicenseAsync()
+    {
+        await LicenseService.Instance.RevalidateInBackgroundAsync();
+        mainWindow?.RefreshLicenseBadge();
+    }
+
+    /// <summary>
+    /// Como hacía el Dashboard: si la protección quedó guardada como activa, se arranca de nuevo
+    /// con sus honeypots. El anti-ransomware sigue su propio ajuste guardado.
+    /// </summary>
+    private static void RestoreRealtimeProtection()
+    {
+        if (!ConfigurationService.Instance.Settings.RealtimeProtection.Enabled) return;
+
+        RealtimeProtectionService.Instance.Start();
+        try { HoneypotManager.Instance.Initialize(); }
+        catch { /* una carpeta sin permisos no impide arrancar */ }
     }
 
     /// <summary>
@@ -155,11 +210,7 @@ public partial class App : System.Windows.Application
 
     private void MenuSettings_Click(object sender, RoutedEventArgs e)
     {
-        System.Windows.MessageBox.Show(
-            "Configuración - Próximamente disponible",
-            "LORRINIA - Configuración",
-            MessageBoxButton.OK,
-            MessageBoxImage.Information);
+        ShowMainWindow("Settings");
     }
 
     private void MenuAbout_Click(object sender, RoutedEventArgs e)

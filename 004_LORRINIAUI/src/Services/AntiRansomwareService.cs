@@ -492,9 +492,8 @@ namespace LORRINIA.UI.Services
             try
             {
                 var config = ConfigurationService.Instance.Settings;
-                // Anti-ransomware follows the real-time protection flag, read once at
-                // construction. Later changes to that setting are not picked up by this service.
-                isEnabled = config.RealtimeProtection.Enabled; // Sincronizar con protección general por ahora
+                // Read once at construction; IsEnabled saves every later change.
+                isEnabled = config.RealtimeProtection.AntiRansomwareEnabled;
             }
             catch (Exception ex)
             {
@@ -506,6 +505,8 @@ namespace LORRINIA.UI.Services
         {
             try
             {
+                ConfigurationService.Instance.Settings.RealtimeProtection.AntiRansomwareEnabled = isEnabled;
+                ConfigurationService.Instance.Save();
             }
             catch (Exception ex)
             {

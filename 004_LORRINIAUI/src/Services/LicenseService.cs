@@ -308,8 +308,8 @@ namespace LORRINIA.UI.Services
                     System.Net.Sockets.SocketType.Dgram,
                     System.Net.Sockets.ProtocolType.Udp);
                 // Connecting a UDP socket sends no packet. It only picks a route, so LocalEndPoint
-                // becomes the address of the outbound interface.
-                socket.Connect("8.8.8.8", 65530);
+                // becomes the address of the interface that reaches the licence server.
+                socket.Connect(new Uri(Instance.ServerUrl).Host, 65530);
                 var endpoint = socket.LocalEndPoint as System.Net.IPEndPoint;
                 if (endpoint != null)
                     return endpoint.Address.ToString();
