@@ -69,8 +69,9 @@ public class ProcessBlocker : IDisposable
         try
         {
             // Resolver nombre y firma antes que nada
-            string procName = etwEvent?.ProcessName ?? TryGetProcessName(pid);
-            string procPath = etwEvent?.ProcessPath ?? TryGetProcessPath(pid);
+            // BehaviorThreatEvent deja "" (no null) cuando no conoce el nombre o la ruta
+            string procName = string.IsNullOrEmpty(etwEvent?.ProcessName) ? TryGetProcessName(pid) : etwEvent.ProcessName;
+            string procPath = string.IsNullOrEmpty(etwEvent?.ProcessPath) ? TryGetProcessPath(pid) : etwEvent.ProcessPath;
 
             // Whitelist: si es un proceso del sistema conocido, ignorar sin evaluar.
             if (ProcessWhitelist.IsSystemProcess(procName))

@@ -213,7 +213,7 @@ public class RealtimeStatusServer : IDisposable
                         yara_rules_version = YaraRulesVersion,
                         yara_rules_count   = YaraRulesCount,
                         update_phase       = UpdatePhase,
-                        update_progress_pct = UpdateProgressPercent,
+                        update_progress_percent = UpdateProgressPercent,
                         update_progress_text = UpdateProgressText
                     });
 
@@ -254,8 +254,8 @@ public class RealtimeStatusServer : IDisposable
                         was_killed   = p.WasKilled,
                         is_ransomware = p.IsRansomware,
                         reasons      = p.Reasons,
-                        blocked_at   = p.BlockedAt,
-                        hash         = p.FileHash,
+                        detected_at  = p.BlockedAt,
+                        file_hash    = p.FileHash,
                         evidence     = EvidenceClassifier.Classify(p) == EvidenceClass.Hard ? "hard" : "soft",
                         was_observed = EvidenceClassifier.WasObserved(p)
                     });
@@ -292,7 +292,7 @@ public class RealtimeStatusServer : IDisposable
                 {
                     var list = _userTrustStore?.List() ?? Array.Empty<TrustedAppEntry>();
                     var data = list.Select(a => new { hash = a.Hash, name = a.Name, path = a.Path, added_at = a.AddedAt });
-                    return JsonSerializer.Serialize(new { status = "ok", trusted_apps = data });
+                    return JsonSerializer.Serialize(new { status = "ok", trusted = data });
                 }
 
                 case "trigger_update":

@@ -294,9 +294,9 @@ public class YaraRulesUpdater : BackgroundService
 
         var downloadUrl = $"https://github.com/YARAHQ/yara-forge/releases/download/{tag}/yara-forge-rules-{_setType}.zip";
         var stagingZip  = Path.Combine(_stagingDir, $"yara-forge-{_setType}.zip");
-        // This name must match the file inside the archive; ExtractRules fails if it is not
+        // The archive of each set holds yara-rules-{set}.yar; ExtractRules fails if it is not
         // produced.
-        var stagingYar  = Path.Combine(_stagingDir, "yara-rules-core.yar");
+        var stagingYar  = Path.Combine(_stagingDir, $"yara-rules-{_setType}.yar");
 
         _statusServer.UpdateProgress("downloading", 0, "Iniciando descarga...");
         Log.Information("⬇️ Descargando: {Url}", downloadUrl);
@@ -498,7 +498,7 @@ public class YaraRulesUpdater : BackgroundService
 
             if (!File.Exists(expectedYar))
             {
-                Log.Error("❌ No se encontró yara-rules-core.yar en el ZIP");
+                Log.Error("❌ No se encontró {File} en el ZIP", Path.GetFileName(expectedYar));
                 return false;
             }
 

@@ -1430,22 +1430,20 @@ namespace LORRINIA.UI.Pages
         }
 
         /// <summary>
-        /// Rewrites the whole config file with only the four checkbox keys, so "blocked_ports" and
-        /// "disabled_device_ids" written by SaveBlockedPorts are dropped on every checkbox change
-        /// or save click; GetBlockedPorts then returns an empty set until the next
-        /// SaveBlockedPorts.
+        /// Merges the four checkbox keys into the existing config file, so "blocked_ports" and
+        /// "disabled_device_ids" written by SaveBlockedPorts are kept.
         /// </summary>
         private void SaveConfig()
         {
             try
             {
-                var cfg = new Dictionary<string, object>
-                {
-                    ["notify_on_connect"] = ChkNotifyOnConnect.IsChecked ?? false,
-                    ["auto_scan_usb"] = ChkAutoScanUsb.IsChecked ?? false,
-                    ["block_unknown_usb"] = ChkBlockUnknownUsb.IsChecked ?? false,
-                    ["log_usb_events"] = ChkLogUsbEvents.IsChecked ?? false
-                };
+                var cfg = File.Exists(ConfigPath)
+                    ? JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(ConfigPath)) ?? new Dictionary<string, object>()
+                    : new Dictionary<string, object>();
+                cfg["notify_on_connect"] = ChkNotifyOnConnect.IsChecked ?? false;
+                cfg["auto_scan_usb"] = ChkAutoScanUsb.IsChecked ?? false;
+                cfg["block_unknown_usb"] = ChkBlockUnknownUsb.IsChecked ?? false;
+                cfg["log_usb_events"] = ChkLogUsbEvents.IsChecked ?? false;
                 Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
                 File.WriteAllText(ConfigPath, JsonConvert.SerializeObject(cfg, Newtonsoft.Json.Formatting.Indented));
             }
