@@ -32,11 +32,16 @@ public class YaraRulesUpdater : BackgroundService
     private readonly string _versionFile;
     private readonly string _setType;
     private readonly int _minRules;
+    private readonly string _releaseApiUrl;
+    private readonly string _downloadUrl;
     private int _checkIntervalHours;
 
     // GitHub API endpoint para la última release de YARA Forge
     private const string GitHubApiUrl =
         "https://api.github.com/repos/YARAHQ/yara-forge/releases/latest";
+    // Descargas de las releases: {base}/{tag}/yara-forge-rules-{set}.zip
+    private const string GitHubDownloadUrl =
+        "https://github.com/YARAHQ/yara-forge/releases/download";
 
     public YaraRulesUpdater(
         IIPCClient ipcClient,
@@ -53,6 +58,8 @@ public class YaraRulesUpdater : BackgroundService
         _checkIntervalHours = _configuration.GetValue<int>("YaraForge:CheckIntervalHours", 24);
         _setType            = _configuration["YaraForge:SetType"] ?? "core";
         _minRules           = _configuration.GetValue<int>("YaraForge:MinRulesRequired", 1000);
+        _releaseApiUrl      = _configuration["YaraForge:ReleaseApiUrl"] ?? GitHubApiUrl;
+        _downloadUrl        = (_configuration["YaraForge:DownloadUrl"] ?? GitHubDownloadUrl).TrimEnd('/');
         _activeFile      = Path.Combine(_rulesDir, "malware.yar");
         _yaraForgeFile   = Path.Combine(_rulesDir, "yara-forge-core.yar");
         _stagingDir      = Path.Combine(_rulesDir, "staging");
@@ -210,7 +217,7 @@ public class YaraRulesUpdater : BackgroundService
         {
             using var http = new HttpClient();
             http.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("LORRINIA-Updater", "1.0"));
-            var json = await http.GetStringAsync(GitHubApiUrl, ct);
+            var json = await http.GetStringAsync(_releaseApiUrl, ct);
             using var doc = JsonDocument.Parse(json);
             if (!doc.RootElement.TryGetProperty("tag_name", out var tagEl))
                 return null;
@@ -292,7 +299,7 @@ public class YaraRulesUpdater : BackgroundService
         Directory.CreateDirectory(_stagingDir);
         Directory.CreateDirectory(_backupDir);
 
-        var downloadUrl = $"https://github.com/YARAHQ/yara-forge/releases/download/{tag}/yara-forge-rules-{_setType}.zip";
+        var downloadUrl = $"{_downloadUrl}/{tag}/yara-forge-rules-{_setType}.zip";
         var stagingZip  = Path.Combine(_stagingDir, $"yara-forge-{_setType}.zip");
         // The archive of each set holds yara-rules-{set}.yar; ExtractRules fails if it is not
         // produced.
@@ -380,6 +387,7 @@ public class YaraRulesUpdater : BackgroundService
             File.Move(yaraForgeTmp, _yaraForgeFile, overwrite: true);
 
             Log.Information("📂 Reglas desplegadas en: {File}", _yaraForgeFile);
+            AppendCustomRulesInclude(_yaraForgeFile);
         }
         catch (Exception ex)
         {
