@@ -24,64 +24,61 @@ public class AntiRansomwareSettingTests
     }
 }
 
-public class TrialStateTests
+public class TrialStateTests : IDisposable
 {
     private const string Key = "ABCDE-FGHJK-LMNPQ-RSTUV-WXYZ2";
+    private readonly RefusingLicenseServer _server = new();
+    private readonly LicenseService _license = LicenseService.Instance;
+
+    public TrialStateTests() => _license.ServerUrl = _server.Url;
+
+    /// <summary>The server refuses the key and reports this trial flag and expiry.</summary>
+    private async Task<LORRINIA.Licensing.LicenseValidateResponse> RefusedAsync(bool isTrial, double expiredDaysAgo)
+    {
+        _server.Answer(isTrial, DateTime.UtcNow.AddDays(-expiredDaysAgo));
+        return await _license.ValidateOnlineAsync(Key);
+    }
 
     [Fact]
     public async Task ExpiredTrial_IsGraceForThreeDays_ThenFullyExpired_AndNeverLicensed()
     {
-        using var server = new RefusingLicenseServer();
-        var license = LicenseService.Instance;
-        license.ServerUrl = server.Url;
-
-        server.Answer(isTrial: true, DateTime.UtcNow.AddDays(-2.5));
-        var reply = await license.ValidateOnlineAsync(Key);
+        var reply = await RefusedAsync(isTrial: true, expiredDaysAgo: 2.5);
         Assert.False(reply.Valid);
-        Assert.True(license.IsInTrialGrace);
-        Assert.False(license.IsTrialFullyExpired);
-        Assert.Equal(1, license.TrialGraceDaysRemaining);
-        Assert.False(license.IsLicensed);
+        Assert.True(_license.IsInTrialGrace);
+        Assert.False(_license.IsTrialFullyExpired);
+        Assert.Equal(1, _license.TrialGraceDaysRemaining);
+        Assert.False(_license.IsLicensed);
 
-        server.Answer(isTrial: true, DateTime.UtcNow.AddDays(-4));
-        await license.ValidateOnlineAsync(Key);
-        Assert.False(license.IsInTrialGrace);
-        Assert.True(license.IsTrialFullyExpired);
-        Assert.Equal(0, license.TrialGraceDaysRemaining);
-        Assert.False(license.IsLicensed);
+        await RefusedAsync(isTrial: true, expiredDaysAgo: 4);
+        Assert.False(_license.IsInTrialGrace);
+        Assert.True(_license.IsTrialFullyExpired);
+        Assert.Equal(0, _license.TrialGraceDaysRemaining);
+        Assert.False(_license.IsLicensed);
     }
 
     [Fact]
     public async Task RunningTrialOrExpiredPaidLicence_IsNeitherGraceNorExpiredTrial()
     {
-        using var server = new RefusingLicenseServer();
-        var license = LicenseService.Instance;
-        license.ServerUrl = server.Url;
+        await RefusedAsync(isTrial: true, expiredDaysAgo: -5);
+        Assert.False(_license.IsInTrialGrace || _license.IsTrialFullyExpired);
 
-        server.Answer(isTrial: true, DateTime.UtcNow.AddDays(5));
-        await license.ValidateOnlineAsync(Key);
-        Assert.False(license.IsInTrialGrace || license.IsTrialFullyExpired);
-
-        server.Answer(isTrial: false, DateTime.UtcNow.AddDays(-2));
-        await license.ValidateOnlineAsync(Key);
-        Assert.False(license.IsInTrialGrace || license.IsTrialFullyExpired);
-        Assert.False(license.IsLicensed);
+        await RefusedAsync(isTrial: false, expiredDaysAgo: 2);
+        Assert.False(_license.IsInTrialGrace || _license.IsTrialFullyExpired);
+        Assert.False(_license.IsLicensed);
     }
 
     [Fact]
     public async Task UnreachableServer_KeepsThePreviousState()
     {
-        using var server = new RefusingLicenseServer();
-        var license = LicenseService.Instance;
-        license.ServerUrl = server.Url;
-        server.Answer(isTrial: true, DateTime.UtcNow.AddDays(-1));
-        await license.ValidateOnlineAsync(Key);
+        await RefusedAsync(isTrial: true, expiredDaysAgo: 1);
 
-        server.Dispose();
-        var reply = await license.ValidateOnlineAsync(Key);
+        _server.Dispose();
+        var reply = await _license.ValidateOnlineAsync(Key);
 
         Assert.False(reply.Valid);
         Assert.StartsWith("No se pudo conectar al servidor de licencias", reply.Message);
-        Assert.True(license.IsInTrialGrace);
+        Assert.True(_license.IsInTrialGrace);
     }
+
+    public void Dispose() => _server.Dispose();
 }
