@@ -20,7 +20,7 @@ public class ServiceJobTests(EngineFixture engine) : IDisposable
         var host = Program.CreateHostBuilder([
             $"--RealtimeProtection:MonitoredPaths:0={_root}",
             "--RealtimeProtection:USBMonitor:Enabled=false",
-            "--YaraForge:ReleaseApiUrl=http://127.0.0.1:9/releases/latest", // nada sale de esta máquina
+            "--YaraForge:ReleaseApiUrl=http://127.0.0.1:9/releases/latest", // the updater stays on this machine
         ]).Build();
         await host.StartAsync();
         var status = host.Services.GetRequiredService<RealtimeStatusServer>();
