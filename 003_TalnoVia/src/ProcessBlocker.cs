@@ -131,8 +131,8 @@ public class ProcessBlocker : IDisposable
             // ── Evidencia fuerte: comportamiento basado en score ──
             bool immediate = snapshot.IsRansomware || snapshot.Score >= 85;
 
-            // ── Score 40-69: solo alerta a la GUI, sin grace queue ni kill ────────────
-            if (snapshot.Score is >= 40 and < 70)
+            // ── Score 40-69 sin ransomware: solo alerta a la GUI, sin grace queue ni kill ─
+            if (!snapshot.IsRansomware && snapshot.Score is >= 40 and < 70)
             {
                 Log.Warning("[Blocker] PID {Pid} ({Name}) score={Score} — ALERTA (sin kill)",
                             pid, procName, snapshot.Score);

@@ -48,6 +48,23 @@ public class ProcessBlockerTests
         Assert.Equal("cifrador.exe", killed.Name);
         Assert.False(system.Process.HasExited);
     }
+
+    [Fact]
+    public void MassFileRename_IsKilledThoughItsScoreIsInTheAlertBand()
+    {
+        using var renamer = new NamedProcess("renombrador");
+        using var blocker = new ProcessBlocker(new RealtimeStatusServer());
+
+        blocker.EvaluateAndSchedule(renamer.Process.Id, new BehaviorThreatEvent
+        {
+            ThreatType = "MassFileRename", Severity = "High", ProcessId = renamer.Process.Id
+        });
+
+        EngineFixture.WaitUntil(() => renamer.Process.HasExited, "el proceso que renombra sigue vivo");
+        var killed = Assert.Single(blocker.GetHistory());
+        Assert.InRange(killed.Score, 40, 69);
+        Assert.True(killed.WasKilled);
+    }
 }
 
 public class StatusServerAnswerTests
