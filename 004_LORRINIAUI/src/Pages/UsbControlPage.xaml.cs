@@ -1001,7 +1001,7 @@ namespace LORRINIA.UI.Pages
                             if (status == "threat")
                             {
                                 threats++;
-                                var threatName = (scanResult["threat_name"])?.ToString() ?? "Desconocido";
+                                var threatName = (scanResult["threat"])?.ToString() ?? "Desconocido";
                                 detectedThreats.Add((filePath, threatName));
                                 AddHistoryEntry("Archivo infectado", $"{Path.GetFileName(filePath)} → {threatName}", "");
                                 LogUsbEvent("Archivo infectado", $"{filePath} | Amenaza: {threatName}");

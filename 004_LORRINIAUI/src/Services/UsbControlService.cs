@@ -124,7 +124,7 @@ namespace LORRINIA.UI.Services
         {
             try
             {
-                string cmd = JsonConvert.SerializeObject(new { cmd = "usb_disable_port", device_id = deviceId });
+                string cmd = JsonConvert.SerializeObject(new { command = "usb_disable_port", device_id = deviceId });
                 string response = await SendRawJsonAsync(cmd);
                 var json = JObject.Parse(response);
                 if (json["status"]?.ToString() == "ok")
@@ -146,7 +146,7 @@ namespace LORRINIA.UI.Services
         {
             try
             {
-                string cmd = JsonConvert.SerializeObject(new { cmd = "usb_enable_port", device_id = deviceId });
+                string cmd = JsonConvert.SerializeObject(new { command = "usb_enable_port", device_id = deviceId });
                 string response = await SendRawJsonAsync(cmd);
                 var json = JObject.Parse(response);
                 if (json["status"]?.ToString() == "ok")
@@ -351,7 +351,7 @@ namespace LORRINIA.UI.Services
 
         private async Task<string> SendCommandAsync(string command)
         {
-            string json = JsonConvert.SerializeObject(new { cmd = command });
+            string json = JsonConvert.SerializeObject(new { command });
             return await SendCommandInternalAsync(json);
         }
 
