@@ -155,6 +155,30 @@ public class RansomwareBackupServiceTests
     }
 }
 
+public class RealtimeProtectionServiceTests
+{
+    [Fact]
+    public void DocumentRenamedToARansomwareExtension_ReachesAntiRansomware()
+    {
+        var doc = Path.Combine(TestHome.Folder("Documents"), $"contrato-{Guid.NewGuid():N}.docx");
+        File.WriteAllText(doc, "contrato");
+        AntiRansomwareService.Instance.IsEnabled = true;
+        RealtimeProtectionService.Instance.Start();
+        try
+        {
+            File.Move(doc, doc + ".locked");
+
+            Assert.True(SpinWait.SpinUntil(() => AntiRansomwareService.Instance.GetActiveProcesses()
+                .Any(p => p.RenamedFiles.Any(r => r.OldPath == doc && r.NewPath == doc + ".locked")),
+                TimeSpan.FromSeconds(10)));
+        }
+        finally
+        {
+            RealtimeProtectionService.Instance.Stop();
+        }
+    }
+}
+
 public class HardwareFingerprintTests
 {
     [Fact]

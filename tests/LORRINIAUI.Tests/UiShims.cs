@@ -1,5 +1,6 @@
-// Compile-time stand-ins for the WPF parts that the linked UI files name (a brush property and
-// the toast service). WPF does not run here; the tests assert nothing through these.
+// Compile-time stand-ins for the WPF parts that the linked UI files name (a brush property, the
+// toast service and the app that opens the Quarantine page). WPF does not run here; the tests
+// assert nothing through these.
 namespace System.Windows.Media
 {
     public struct Color
@@ -13,6 +14,28 @@ namespace System.Windows.Media
     }
 }
 
+namespace System.Windows.Threading
+{
+    public class Dispatcher
+    {
+        public void Invoke(Action callback) { }
+    }
+
+    public class DispatcherObject
+    {
+        public Dispatcher Dispatcher { get; } = new();
+    }
+}
+
+namespace LORRINIA.UI
+{
+    public class App : System.Windows.Threading.DispatcherObject
+    {
+        public static App? AppInstance => null;
+        public void ShowQuarantinePage() { }
+    }
+}
+
 namespace LORRINIA.UI.Services
 {
     public class NotificationService
@@ -20,5 +43,6 @@ namespace LORRINIA.UI.Services
         public static NotificationService Instance { get; } = new();
         public void ShowSuccess(string title, string message, int durationSeconds = 5, Action? clickAction = null) { }
         public void ShowError(string title, string message, int durationSeconds = 10, Action? clickAction = null) { }
+        public void ShowThreat(string title, string message, Action? clickAction = null) { }
     }
 }

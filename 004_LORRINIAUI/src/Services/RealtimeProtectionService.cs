@@ -281,11 +281,6 @@ namespace LORRINIA.UI.Services
             // Created and Changed both fire for one write, often several Changed in a row; the
             // recently-scanned check below only catches repeats after a scan has started, so one
             // save can still queue the same path more than once.
-            if (!ShouldScanFile(e.FullPath)) return;
-
-            // Check if recently scanned
-            if (IsRecentlyScanned(e.FullPath)) return;
-
             // Anti-Ransomware: Track file modifications for rapid modification detection
             // Get process ID - since FileSystemWatcher doesn't provide it directly, we use 0 as default
             try
@@ -300,6 +295,11 @@ namespace LORRINIA.UI.Services
             }
             catch { }
 
+            if (!ShouldScanFile(e.FullPath)) return;
+
+            // Check if recently scanned
+            if (IsRecentlyScanned(e.FullPath)) return;
+
             // Queue the file for scanning
             scanQueue.Enqueue(e.FullPath);
         }
@@ -309,13 +309,6 @@ namespace LORRINIA.UI.Services
         /// </summary>
         private void OnFileRenamed(object sender, RenamedEventArgs e)
         {
-            // The check runs on the new name only, so renaming a monitored file to an unmonitored
-            // extension is not scanned.
-            if (!ShouldScanFile(e.FullPath)) return;
-
-            // Check if recently scanned
-            if (IsRecentlyScanned(e.FullPath)) return;
-
             // Anti-Ransomware: Track file renames for entropy and signature detection
             // Ransomware often renames files with random extensions
             try
@@ -324,6 +317,13 @@ namespace LORRINIA.UI.Services
                 AntiRansomwareService.Instance.RegisterFileRename(e.OldFullPath, e.FullPath, 0, fileName);
             }
             catch { }
+
+            // The check runs on the new name only, so renaming a monitored file to an unmonitored
+            // extension is not scanned.
+            if (!ShouldScanFile(e.FullPath)) return;
+
+            // Check if recently scanned
+            if (IsRecentlyScanned(e.FullPath)) return;
 
             // Queue the renamed file for scanning
             scanQueue.Enqueue(e.FullPath);
