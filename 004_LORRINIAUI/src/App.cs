@@ -215,14 +215,7 @@ public partial class App : System.Windows.Application
 
     private void MenuAbout_Click(object sender, RoutedEventArgs e)
     {
-        System.Windows.MessageBox.Show(
-            "LORRINIA Windows Antivirus\n" +
-            "Versión 0.1.0 MVP\n\n" +
-            "Sprint 3: Interfaz de Usuario Minimalista\n\n" +
-            "© 2025 LORRINIA Team",
-            "Acerca de LORRINIA",
-            MessageBoxButton.OK,
-            MessageBoxImage.Information);
+        ShowMainWindow("About");
     }
 
     /// <summary>
