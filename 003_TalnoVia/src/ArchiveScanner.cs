@@ -196,15 +196,18 @@ public static class ArchiveScanner
     }
 
     /// <summary>
-    /// Sanitiza los nombres de entrada del ZIP para evitar path traversal (e.g. "../../etc/passwd").
+    /// Sanitiza los nombres de entrada del ZIP para evitar path traversal (e.g. "../../etc/passwd"
+    /// o "C:/Windows/x.exe").
     /// </summary>
     private static string SanitizeEntryName(string entryFullName)
     {
-        // Eliminar segmentos peligrosos
+        // Eliminar segmentos peligrosos; sin ':' ningún segmento es una unidad o un volumen
+        // que haga la ruta absoluta al combinarla con la carpeta temporal
         var parts = entryFullName
             .Replace('\\', '/')
             .Split('/', StringSplitOptions.RemoveEmptyEntries)
             .Where(p => p != ".." && p != ".")
+            .Select(p => p.Replace(':', '_'))
             .ToArray();
 
         if (parts.Length == 0) return "unnamed_entry";

@@ -115,24 +115,27 @@ public class BehaviorAnalyzer
         if (string.IsNullOrEmpty(processPath)) return;
         string processName = Path.GetFileName(processPath);
 
-        // Whitelist por nombre (herramientas de desarrollo, productivos, etc.)
-        if (TrustedProcessNames.Contains(processName)) return;
+        // Las exclusiones siguientes solo eximen de la regla de ruta sospechosa: las reglas
+        // críticas (Office → shell, borrado de shadow copies) se comprueban siempre.
+        // Whitelist por nombre (herramientas de desarrollo, productivos, etc.), solo con firma:
+        // cualquier ejecutable puede llamarse chrome.exe
+        bool excluded = TrustedProcessNames.Contains(processName) && HasAnyValidSignature(processPath);
 
         // ⚠️ Excluir instaladores/desinstaladores conocidos — generan falsos positivos
-        if (InstallerProcessNames.Contains(processName))
+        if (!excluded && InstallerProcessNames.Contains(processName))
         {
-            Log.Debug("[BehaviorAnalyzer] {Name} es un instalador conocido — ignorado", processName);
-            return;
+            Log.Debug("[BehaviorAnalyzer] {Name} es un instalador conocido — ruta no evaluada", processName);
+            excluded = true;
         }
 
         // Whitelist por firma digital (proveedores legitimos conocidos)
-        if (!string.IsNullOrEmpty(processPath) && IsTrustedSignature(processPath))
+        if (!excluded && !string.IsNullOrEmpty(processPath) && IsTrustedSignature(processPath))
         {
             Log.Debug("[BehaviorAnalyzer] {Name} excluido por firma digital confiable", processName);
-            return;
+            excluded = true;
         }
 
-        if (IsFromSuspiciousPath(processPath))
+        if (!excluded && IsFromSuspiciousPath(processPath))
         {
             bool hasSig = HasAnyValidSignature(processPath);
             bool isInstalledTemp = IsInstallerTempPath(processPath);

@@ -136,6 +136,12 @@ public class EtwMonitor : IEtwMonitor, IDisposable
             _etwSession?.Dispose();
         }
         catch { /* ignorar errores de cleanup */ }
+        try
+        {
+            _shortLivedWatcher?.Stop();
+            _shortLivedWatcher?.Dispose();
+        }
+        catch { }
         _etwThread?.Join(TimeSpan.FromSeconds(3));
         Log.Information("🔬 ETW Monitor detenido");
     }
@@ -175,8 +181,9 @@ public class EtwMonitor : IEtwMonitor, IDisposable
                         catch { }
                     }
 
-                    // Limpiar procesos terminados (ya no aparecen en el snapshot actual)
-                    var gone = _knownProcesses.Keys.Where(pid => !curr.ContainsKey(pid)).ToList();
+                    // Limpiar procesos terminados (ya no aparecen en el snapshot actual). Un
+                    // snapshot vacío es una consulta fallida, no que todos hayan terminado.
+                    var gone = curr.Count == 0 ? [] : _knownProcesses.Keys.Where(pid => !curr.ContainsKey(pid)).ToList();
                     foreach (var pid in gone)
                     {
                         _knownProcesses.TryRemove(pid, out _);
@@ -230,17 +237,16 @@ public class EtwMonitor : IEtwMonitor, IDisposable
 
                     _processNames[pid] = name;
                     _processNames.TryGetValue(parent, out var parName);
-                    // Unlike AnalyzeNewProcess, parName comes back null from TryGetValue on a
-                    // miss, so this fallback does run here.
+                    // As in AnalyzeNewProcess, parName is null on a miss, so this fallback runs.
                     parName ??= GetProcessNameSafe(parent);
 
                     // Log INFO siempre para estos procesos (son sospechosos por política)
                     Log.Information("🔬 [ShortLived] {Name} | CMD: {Cmd} | Padre: {Parent}", name, cmd, parName);
 
+                    // TryAdd doubles as the "is new" test, as in the poller: a PID the poller has
+                    // already analysed is not analysed again, and the next poll skips this one.
+                    if (!_knownProcesses.TryAdd(pid, new ProcessSnapshot(name, path, parent, cmd))) return;
                     _analyzer.AnalyzeProcessStart(pid, parent, path, cmd, parName);
-                    // Registered after analysis so the next poll does not analyse this PID again,
-                    // even though the snapshot has a command line and the poller's does not.
-                    _knownProcesses.TryAdd(pid, new ProcessSnapshot(name, path, parent, cmd));
                 }
                 catch { }
             };
@@ -248,7 +254,7 @@ public class EtwMonitor : IEtwMonitor, IDisposable
             _shortLivedWatcher.Start();
             Log.Information("🔬 ShortLived Process Watcher activo ({Count} procesos vigilados)", CmdLineRequiredProcesses.Count);
 
-            // Stop and Dispose do not tear this watcher down; only cancellation of the token does.
+            // Stop (and so Dispose) tears this watcher down too, as does cancellation of the token.
             cancellationToken.Register(() =>
             {
                 try
@@ -287,7 +293,7 @@ public class EtwMonitor : IEtwMonitor, IDisposable
                 {
                     int pid = Convert.ToInt32(mbo["ProcessId"] ?? 0);
                     // PID 0 (System Idle) is skipped; BulkQueryProcesses returns an empty map on
-                    // any WMI failure, which the poller would read as every process having exited.
+                    // any WMI failure, which the poller does not read as every process having exited.
                     if (pid == 0) continue;
 
                     result[pid] = new ProcessSnapshot(
@@ -300,7 +306,7 @@ public class EtwMonitor : IEtwMonitor, IDisposable
                 finally { mbo.Dispose(); }
             }
         }
-        catch { }
+        catch { result.Clear(); } // a failure part-way is a failure too, not a shorter list
         finally { coll?.Dispose(); }
         return result;
     }
@@ -319,7 +325,7 @@ public class EtwMonitor : IEtwMonitor, IDisposable
         _processNames[pid] = snap.Name;
 
         // Nombre de padre: buscar en snapshot. Si el padre ya murió usamos el _processNames cache.
-        string parentName = "";
+        string? parentName = null;
         if (allProcs.TryGetValue(snap.ParentPid, out var parentSnap))
             parentName = parentSnap.Name;
         else if (_processNames.TryGetValue(snap.ParentPid, out var cached))
@@ -415,9 +421,11 @@ public class EtwMonitor : IEtwMonitor, IDisposable
                 // Procesar eventos (bloqueante hasta que se cierre la sesión)
                 session.Source.Process();
             }
-            catch (Exception ex) when (!_disposed)
+            catch (Exception ex)
             {
-                Log.Warning(ex, "⚠️ ETW File Monitor error");
+                // After Dispose the error comes from tearing the session down: not logged, and
+                // never left unhandled on this thread.
+                if (!_disposed) Log.Warning(ex, "⚠️ ETW File Monitor error");
             }
             finally
             {
@@ -574,7 +582,7 @@ public class EtwMonitor : IEtwMonitor, IDisposable
 
     public void Dispose()
     {
-        // Dispose runs Stop once; the flag is also read by the ETW thread's exception filter.
+        // Dispose runs Stop once; the flag is also read by the ETW thread's catch.
         if (_disposed) return;
         _disposed = true;
         Stop();

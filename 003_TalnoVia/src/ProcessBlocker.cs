@@ -376,7 +376,7 @@ public class ProcessBlocker : IDisposable
     {
         // Process.ProcessName has no extension, so ".exe" is appended to match the names used in
         // the whitelist and in DangerousParents.
-        try { return Process.GetProcessById(pid).ProcessName + ".exe"; }
+        try { using var process = Process.GetProcessById(pid); return process.ProcessName + ".exe"; }
         catch { return $"pid_{pid}"; }
     }
 
@@ -384,7 +384,7 @@ public class ProcessBlocker : IDisposable
     {
         // MainModule can throw for protected or other-bitness processes. An empty path skips the
         // signature check and the path rules.
-        try { return Process.GetProcessById(pid).MainModule?.FileName ?? ""; }
+        try { using var process = Process.GetProcessById(pid); return process.MainModule?.FileName ?? ""; }
         catch { return ""; }
     }
 
@@ -469,7 +469,7 @@ public static class ProcessThreatAnalyzer
         {
             // The live process name overrides the ETW name. If the process is gone, the ETW values
             // stay, and rule 3 is skipped because processAlive stays false.
-            var proc = Process.GetProcessById(pid);
+            using var proc = Process.GetProcessById(pid);
             procName = proc.ProcessName + ".exe";
             startTime = proc.StartTime;
             processAlive = true;
@@ -499,7 +499,7 @@ public static class ProcessThreatAnalyzer
         if (!string.IsNullOrEmpty(procPath))
         {
             // Verificar firma digital ANTES de penalizar la ruta.
-            // Si tiene editor conocido y la ruta no es Temp/Downloads:
+            // Si tiene firma confiable y la ruta no es Temp/Downloads:
             // sin penalización de ruta.
             var (isSigned, publisher) = ProcessWhitelist.CheckSignature(procPath);
             bool hasPublisher = !string.IsNullOrEmpty(publisher);
@@ -514,8 +514,9 @@ public static class ProcessThreatAnalyzer
             {
                 if (procPath.Contains(fragment, StringComparison.OrdinalIgnoreCase))
                 {
-                    // ¿Tiene editor conocido fuera de Temp/Downloads? — sin penalización.
-                    if (hasPublisher && !fragment.Contains("Temp") && !fragment.Contains("Downloads"))
+                    // ¿Tiene firma confiable fuera de Temp/Downloads? — sin penalización.
+                    // Un editor con firma no confiable sí se penaliza.
+                    if (isSigned && hasPublisher && !fragment.Contains("Temp") && !fragment.Contains("Downloads"))
                     {
                         // Está en ruta normal pero tiene firma — sin penalización
                         Log.Debug("[Analyzer] PID {Pid} ruta AppData/Public pero tiene firma válida [{Pub}] — sin penalización", pid, publisher);

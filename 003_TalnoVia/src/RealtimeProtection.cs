@@ -76,8 +76,10 @@ namespace TalnoVia
         public bool IsEnabled { get; set; } = true;
 
         // Estadísticas
-        public int FilesScannedToday { get; private set; } = 0;
-        public int ThreatsBlockedToday { get; private set; } = 0;
+        private int _filesScannedToday;
+        private int _threatsBlockedToday;
+        public int FilesScannedToday => _filesScannedToday;
+        public int ThreatsBlockedToday => _threatsBlockedToday;
         public int MonitoredFoldersCount => _monitoredPaths.Count;
 
         public RealtimeProtection(IScanQueue scanQueue, IConfiguration configuration, IEtwMonitor etwMonitor)
@@ -108,7 +110,9 @@ namespace TalnoVia
         {
             Log.Information("🛑 Deteniendo protección en tiempo real...");
 
-            _reconcileTimer?.Dispose();
+            // DisposeAsync completes once a tick already running has finished, so it cannot add
+            // watchers back after they are cleared below.
+            _reconcileTimer?.DisposeAsync().AsTask().Wait();
             _reconcileTimer = null;
 
             lock (_watcherLock)
@@ -509,14 +513,14 @@ namespace TalnoVia
 
         public void IncrementFilesScanned()
         {
-            // These are not atomic and can be called from several threads. Nothing in this class
+            // Several scan workers call these at once, so they are atomic. Nothing in this class
             // ever resets them to zero.
-            FilesScannedToday++;
+            Interlocked.Increment(ref _filesScannedToday);
         }
 
         public void IncrementThreatsBlocked()
         {
-            ThreatsBlockedToday++;
+            Interlocked.Increment(ref _threatsBlockedToday);
         }
 
         /// <summary>

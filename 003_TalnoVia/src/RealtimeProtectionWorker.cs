@@ -378,9 +378,10 @@ public class RealtimeProtectionWorker : BackgroundService
             catch (Exception ex)
             {
                 Log.Error(ex, "❌ [Worker {Id}] Error", workerId);
-                // If stopping is requested during this backoff, the exception it throws is outside
-                // the try. It leaves the worker, and with it the WhenAll in ExecuteAsync.
-                await Task.Delay(1000, stoppingToken); // Backoff en caso de error
+                // A stop requested during this backoff ends the worker like any other
+                // cancellation, so the cleanup after WhenAll in ExecuteAsync still runs.
+                try { await Task.Delay(1000, stoppingToken); } // Backoff en caso de error
+                catch (OperationCanceledException) { break; }
             }
         }
 

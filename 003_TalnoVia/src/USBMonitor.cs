@@ -20,10 +20,19 @@ public class USBMonitor : IDisposable
     private ManagementEventWatcher? _deviceWatcher;
     /// <summary>
     /// Drive names such as "E:\" already handled by OnDeviceConnected, so a second insert event
-    /// does not requeue a drive still attached. Entries are never removed, so a letter reused by a
-    /// later device is skipped.
+    /// does not requeue a drive still attached. An entry is removed when its device is removed, so
+    /// a letter reused by a later device is scanned again.
     /// </summary>
     private readonly HashSet<string> _scannedDrives = new();
+
+    // Recorrido recursivo que salta las carpetas sin acceso en lugar de abortar, sin omitir
+    // archivos ocultos ni de sistema (como SearchOption.AllDirectories)
+    private static readonly System.IO.EnumerationOptions AllAccessibleFiles = new()
+    {
+        RecurseSubdirectories = true,
+        IgnoreInaccessible = true,
+        AttributesToSkip = 0
+    };
     private bool _isEnabled = true;
 
     public bool IsEnabled
@@ -50,7 +59,7 @@ public class USBMonitor : IDisposable
 
             // Luego monitorear nuevos dispositivos
             var query = new WqlEventQuery(
-                "SELECT * FROM Win32_VolumeChangeEvent WHERE EventType = 2"); // 2 = Insert
+                "SELECT * FROM Win32_VolumeChangeEvent WHERE EventType = 2 OR EventType = 3"); // 2 = Insert, 3 = Remove
 
             // Existing drives were scanned before the watcher starts, and their names are not
             // added to _scannedDrives, so a later insert of another device scans them again.
@@ -104,6 +113,13 @@ public class USBMonitor : IDisposable
 
     private void OnDeviceConnected(object sender, EventArrivedEventArgs e)
     {
+        // Al retirar un dispositivo su letra queda libre para el siguiente ("E:" → "E:\")
+        if (Convert.ToInt32(e.NewEvent["EventType"]) == 3)
+        {
+            _scannedDrives.Remove(e.NewEvent["DriveName"] + @"\");
+            return;
+        }
+
         // Only insert events are gated by IsEnabled; drives already attached are scanned in Start
         // regardless of the flag.
         if (!IsEnabled) return;
@@ -161,10 +177,9 @@ public class USBMonitor : IDisposable
             {
                 try
                 {
-                    // One full recursive walk per extension, nine walks for this list. An access
-                    // denied anywhere in the tree aborts the whole walk for that extension, not
-                    // just the folder.
-                    var files = Directory.GetFiles(drivePath, $"*{ext}", SearchOption.AllDirectories);
+                    // One full recursive walk per extension, nine walks for this list. A folder
+                    // without access is skipped; the rest of the walk goes on.
+                    var files = Directory.GetFiles(drivePath, $"*{ext}", AllAccessibleFiles);
                     foreach (var file in files)
                     {
                         _scanQueue.Enqueue(file, ScanPriority.High);
@@ -189,7 +204,7 @@ public class USBMonitor : IDisposable
                 {
                     // The limit is applied after GetFiles has listed every match, so the full tree
                     // is still enumerated; it only caps what is queued.
-                    var files = Directory.GetFiles(drivePath, $"*{ext}", SearchOption.AllDirectories);
+                    var files = Directory.GetFiles(drivePath, $"*{ext}", AllAccessibleFiles);
                     // Limitar a 100 archivos por extensión para no saturar
                     foreach (var file in files.Take(100))
                     {

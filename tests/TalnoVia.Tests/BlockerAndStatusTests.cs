@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 
 namespace TalnoVia.Tests;
@@ -64,6 +65,25 @@ public class ProcessBlockerTests
         var killed = Assert.Single(blocker.GetHistory());
         Assert.InRange(killed.Score, 40, 69);
         Assert.True(killed.WasKilled);
+    }
+}
+
+public class ProcessThreatAnalyzerTests
+{
+    [Fact]
+    public void PathRule_PublisherWithoutTrustedSignatureOutsideTemp_IsStillPenalized()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=Editor Desconocido", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        // One file whose name is a Windows path under AppData\Roaming.
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, @"C:\Users\ana\AppData\Roaming\tool.exe");
+        File.WriteAllBytes(path, cert.Export(X509ContentType.Cert));
+
+        var info = ProcessThreatAnalyzer.Evaluate(int.MaxValue, new BehaviorThreatEvent { ProcessName = "tool.exe", ProcessPath = path });
+
+        Assert.Contains(info.Reasons, r => r.StartsWith(@"Ejecuta desde ruta sospechosa: AppData\Roaming"));
+        Assert.Contains("Firma no confiable: Editor Desconocido  (+10)", info.Reasons);
     }
 }
 

@@ -110,6 +110,7 @@ public class RulesUpdateTests(EngineFixture engine)
         using var release = LocalRelease.StandIn(releaseFolder);
         var tag = JsonDocument.Parse(await new HttpClient().GetStringAsync(release.ApiUrl)).RootElement.GetProperty("tag_name").GetString();
         var watched = Directory.CreateTempSubdirectory("talnovia-watch-").FullName;
+        File.WriteAllText(Path.Combine(engine.RulesDir, "lorrinia_custom.yar"), "rule Propia { condition: false }\n");
 
         using var host = Program.CreateHostBuilder([
             $"--RealtimeProtection:MonitoredPaths:0={watched}",
@@ -133,7 +134,9 @@ public class RulesUpdateTests(EngineFixture engine)
             Assert.Equal($"YARA Forge {tag}", update.GetProperty("file_name").GetString());
             Assert.Equal(1, status.YaraRulesCount);
 
-            Assert.Equal(NewRule, File.ReadAllText(Path.Combine(engine.RulesDir, "yara-forge-core.yar")));
+            // The deployed release includes the custom rules again.
+            Assert.Equal(NewRule + "\n\n// ── LORRINIA Custom Rules (gestionado por YaraRulesUpdater) ──\ninclude \"lorrinia_custom.yar\"\n",
+                File.ReadAllText(Path.Combine(engine.RulesDir, "yara-forge-core.yar")));
             var version = JsonDocument.Parse(File.ReadAllText(Path.Combine(engine.RulesDir, "yara-forge-version.json"))).RootElement;
             Assert.Equal(tag, version.GetProperty("tag").GetString());
             Assert.Equal("extended", version.GetProperty("setType").GetString());

@@ -182,4 +182,20 @@ public class BehaviorAnalyzerTests
         Assert.Equal("MassFileRename", e.ThreatType);
         Assert.Equal(4120, e.ProcessId);
     }
+
+    [Fact]
+    public void ProcessStart_TrustedNameOrInstallerSkipsOnlyTheOriginRule()
+    {
+        var analyzer = new BehaviorAnalyzer();
+        var events = Capture(analyzer);
+
+        // Windows folders, then '/' so that GetFileName finds the name here too.
+        analyzer.AnalyzeProcessStart(10, 1, @"C:\Users\ana\AppData\Local\Temp/chrome.exe", "", "explorer.exe");
+        analyzer.AnalyzeProcessStart(11, 2, @"C:\Program Files\MSBuild/msbuild.exe", "", "WINWORD.EXE");
+        analyzer.AnalyzeProcessStart(12, 3, @"C:\Windows\System32/msiexec.exe", "/i http://x/a.msi", "EXCEL.EXE");
+
+        Assert.Equal(["SuspiciousProcessOrigin", "OfficeChildProcess", "OfficeChildProcess"],
+            events.Select(e => e.ThreatType));
+        Assert.Equal([10, 11, 12], events.Select(e => e.ProcessId));
+    }
 }
