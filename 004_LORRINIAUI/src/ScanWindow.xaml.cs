@@ -98,10 +98,10 @@ namespace LORRINIA.UI
                 }
                 else if (Directory.Exists(path))
                 {
-                    // This walks the whole tree on the UI thread before the service is called, so
-                    // a large folder delays the request. An access-denied subfolder throws here,
-                    // and the catch block then reports it as a connection error.
-                    var files = Directory.GetFiles(path, "*.*", SearchOption.AllDirectories);
+                    // This walks the whole tree off the UI thread before the service is called, so
+                    // a large folder delays the request. Subfolders without access are skipped.
+                    var files = await Task.Run(() => Directory.GetFiles(path, "*", new EnumerationOptions
+                        { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }));
                     ResultsText.Text += $"Tipo: Carpeta\n";
                     ResultsText.Text += $"Archivos: {files.Length}\n";
                 }

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Text.RegularExpressions;
+using LORRINIA.UI.Models;
 using LORRINIA.UI.Services;
 using LORRINIA.UI.Utils;
 using Newtonsoft.Json.Linq;
@@ -175,6 +177,55 @@ public class RealtimeProtectionServiceTests
         finally
         {
             RealtimeProtectionService.Instance.Stop();
+        }
+    }
+}
+
+public class AntiRansomwareServiceTests
+{
+    private static ProcessActivityInfo Activity(int pid) =>
+        AntiRansomwareService.Instance.GetActiveProcesses().Single(p => p.ProcessId == pid);
+
+    [Fact]
+    public void SuspiciousRenames_CountOnlyInsideTheTimeWindow()
+    {
+        var service = AntiRansomwareService.Instance;
+        service.IsEnabled = true;
+        const int pid = 900001; // no such process
+        for (int i = 0; i < 6; i++)
+            service.RegisterFileRename($"/d/{i}.docx", $"/d/{i}.docx.locked", pid, "editor.exe");
+        // Those six belong to an earlier part of a long session.
+        foreach (var rename in Activity(pid).RenamedFiles) rename.Timestamp = DateTime.Now.AddMinutes(-5);
+
+        service.RegisterFileRename("/d/6.docx", "/d/6.docx.locked", pid, "editor.exe");
+
+        Assert.Equal(10, Activity(pid).RiskScore);
+        Assert.False(Activity(pid).IsBlocked);
+    }
+
+    [Fact]
+    public void BlockedPid_ReusedByANewProcess_IsAnalyzedAgain()
+    {
+        using var sleeper = Process.Start("sleep", "30");
+        try
+        {
+            var service = AntiRansomwareService.Instance;
+            service.IsEnabled = true;
+            service.RegisterFileRename("/d/a.txt", "/d/a.bak", sleeper.Id, "sleep");
+            // The record as it was for the PID's earlier holder, blocked before this process started.
+            var earlier = Activity(sleeper.Id);
+            earlier.IsBlocked = true;
+            earlier.ProcessStartTime = earlier.ProcessStartTime!.Value.AddMinutes(-1);
+
+            service.RegisterFileRename("/d/b.txt", "/d/b.bak", sleeper.Id, "sleep");
+
+            var current = Activity(sleeper.Id);
+            Assert.False(current.IsBlocked);
+            Assert.Equal("/d/b.bak", Assert.Single(current.RenamedFiles).NewPath);
+        }
+        finally
+        {
+            sleeper.Kill();
         }
     }
 }

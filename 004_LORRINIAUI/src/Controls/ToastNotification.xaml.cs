@@ -21,6 +21,7 @@ namespace LORRINIA.UI.Controls
         /// </summary>
         private DispatcherTimer? autoCloseTimer;
         private bool _isClosed;
+        private int _slot;
 
         // ─── Apilamiento dinámico: rastrea todos los toasts vivos ───
         private static readonly List<WeakReference<ToastNotification>> _liveToasts
@@ -251,13 +252,12 @@ namespace LORRINIA.UI.Controls
             // Purgar referencias muertas antes de calcular la posición
             _liveToasts.RemoveAll(wr => !wr.TryGetTarget(out _));
 
-            // Apilar verticalmente: cada toast previo desplaza este 130 px hacia arriba
+            // Apilar verticalmente: el primer hueco libre, 130 px por hueco hacia arriba. Los
+            // toasts vivos no se mueven al cerrarse otro, así que su hueco sigue ocupado.
             int stackIndex = 0;
-            foreach (var wr in _liveToasts)
-            {
-                if (wr.TryGetTarget(out var t) && t == this) break;
+            while (_liveToasts.Any(wr => wr.TryGetTarget(out var t) && t != this && t._slot == stackIndex))
                 stackIndex++;
-            }
+            _slot = stackIndex;
 
             const double baseMargin     = 20.0;
             const double slotMargin  = 130.0;

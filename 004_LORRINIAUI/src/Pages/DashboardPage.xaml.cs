@@ -370,10 +370,11 @@ namespace LORRINIA.UI.Pages
             TxtMiscStats.Text = $"{s.ExclusionsCount} / {s.SchedulesCount} / {s.ReportsCount}";
 
             // Counts from the core overwrite the pipe's counts only when they are positive, so a
-            // core reporting zero does not hide a non-zero pipe value.
+            // core reporting zero does not hide a non-zero pipe value. The quarantine count comes
+            // only from the core, so its zero (quarantine emptied) is shown too.
             if (s.TotalScans > 0) TxtScansToday.Text = s.TotalScans.ToString("N0");
             if (s.TotalThreats > 0) TxtThreatsDetected.Text = s.TotalThreats.ToString("N0");
-            if (s.QuarantineCount > 0) TxtFilesQuarantined.Text = s.QuarantineCount.ToString("N0");
+            TxtFilesQuarantined.Text = s.QuarantineCount.ToString("N0");
         }
 
         private static SolidColorBrush ThemeBrush(string key, byte r, byte g, byte b)

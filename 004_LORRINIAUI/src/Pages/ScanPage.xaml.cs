@@ -326,6 +326,8 @@ namespace LORRINIA.UI.Pages
                         semaphore.Release();
                     }
                 }));
+                // A cancel with no file waiting for a slot ends the loop without an exception.
+                _scanCts.Token.ThrowIfCancellationRequested();
 
                 threatsFound = threatCountInternal;
                 infectedFiles = infectedBag.ToList();
@@ -437,8 +439,8 @@ namespace LORRINIA.UI.Pages
                 if (result == MessageBoxResult.Yes)
                 {
                     // The token is cancelled first so the running loops stop. StopScan then hides
-                    // the panel and clears isScanning right away, without waiting for the scan
-                    // task to return.
+                    // the panel; isScanning stays set until the scan's own finally, so a new scan
+                    // cannot start while this one unwinds.
                     _scanCts?.Cancel();
                     StopScan(true);
                 }
@@ -649,6 +651,8 @@ namespace LORRINIA.UI.Pages
                         semaphore.Release();
                     }
                 }));
+                // A cancel with no file waiting for a slot ends the loop without an exception.
+                _scanCts.Token.ThrowIfCancellationRequested();
 
                 threatsFound = threatCountInternal;
                 infectedFiles = infectedBag.ToList();
@@ -873,6 +877,8 @@ namespace LORRINIA.UI.Pages
                     semaphore.Release();
                 }
             }));
+            // A cancel with no file waiting for a slot ends the loop without an exception.
+            _scanCts.Token.ThrowIfCancellationRequested();
 
             scanStopwatch.Stop();
             scanTimer?.Stop();
@@ -910,13 +916,12 @@ namespace LORRINIA.UI.Pages
 
         /// <summary>
         /// This resets the page after a user cancel. The running scan method's own finally block
-        /// later clears the same flag and the token.
+        /// later clears the scanning flag and the token.
         /// </summary>
         private void StopScan(bool cancelled)
         {
             scanStopwatch.Stop();
             scanTimer?.Stop();
-            isScanning = false;
             ScanProgressPanel.Visibility = Visibility.Collapsed;
 
             if (cancelled)

@@ -125,7 +125,11 @@ namespace LORRINIA.UI.Pages
                 return;
             }
 
-            AdminPasswordService.Save(PwdNew.Password);
+            if (!AdminPasswordService.Save(PwdNew.Password))
+            {
+                NotificationService.Instance.ShowError("Contraseña no guardada", "No se pudo guardar la contraseña de administrador.");
+                return;
+            }
             PwdCurrent.Clear();
             PwdNew.Clear();
             PwdConfirm.Clear();

@@ -518,15 +518,20 @@ namespace LORRINIA.UI.Pages
                         continue;
 
                     if (string.IsNullOrWhiteSpace(name)) continue;
-                    // Skips a PnP entry whose last DeviceID segment already appears inside a
-                    // USBSTOR entry's DeviceID, so a storage device is not listed a second time
-                    // through its USB parent.
-                    if (list.Any(d => d.DeviceId.Contains(devId.Split('\\').LastOrDefault() ?? ""))) continue;
+                    // A PnP entry whose last DeviceID segment already appears inside a USBSTOR
+                    // entry's DeviceID is that storage device's USB parent: it is not listed a
+                    // second time, but its VID/PID go to the storage entry, whose id has none.
+                    var listed = list.FirstOrDefault(d => d.DeviceId.Contains(devId.Split('\\').LastOrDefault() ?? ""));
                     string vid = ""; string pid = "";
                     if (devId.Contains("VID_") && devId.Length >= devId.IndexOf("VID_") + 8)
                         vid = devId.Substring(devId.IndexOf("VID_") + 4, 4);
                     if (devId.Contains("PID_") && devId.Length >= devId.IndexOf("PID_") + 8)
                         pid = devId.Substring(devId.IndexOf("PID_") + 4, 4);
+                    if (listed != null)
+                    {
+                        if (listed.Vid == "") { listed.Vid = vid; listed.Pid = pid; }
+                        continue;
+                    }
                     list.Add(new ExternalUsbDevice { Name = name, DeviceType = pnpClass, DeviceId = devId, Vid = vid, Pid = pid });
                 }
             }
@@ -593,8 +598,9 @@ namespace LORRINIA.UI.Pages
                 // Detect NEW connections and disconnections
                 foreach (var port in _ports)
                 {
-                    if (!oldStates.TryGetValue(port.PortNumber, out var wasConnected))
-                        continue;
+                    // A slot added by this refresh (more devices than ports) was not connected
+                    // before, so its device is handled as a new connection too.
+                    oldStates.TryGetValue(port.PortNumber, out var wasConnected);
 
                     // NEW CONNECTION: port was disconnected, now connected
                     if (!wasConnected && port.IsConnected)
@@ -934,7 +940,9 @@ namespace LORRINIA.UI.Pages
                 {
                     try
                     {
-                        var found = Directory.GetFiles(drivePath, $"*{ext}", SearchOption.AllDirectories);
+                        // Folders without access are skipped instead of ending the walk
+                        var found = Directory.GetFiles(drivePath, $"*{ext}", new System.IO.EnumerationOptions
+                            { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
                         foreach (var f in found)
                         {
                             files.Add(f);
@@ -1142,9 +1150,11 @@ namespace LORRINIA.UI.Pages
                         {
                             // A port with no recorded instance path is only marked enabled in the
                             // UI; no driver call is made for it.
+                            // A device that could not be re-enabled keeps its port blocked and
+                            // its instance path saved, so it can be tried again.
                             if (_disabledDeviceIds.TryGetValue(port.PortNumber, out string? path) && !string.IsNullOrEmpty(path))
                             {
-                                await _usbService.EnableUsbPortAsync(path);
+                                if (!(await _usbService.EnableUsbPortAsync(path)).Success) continue;
                             }
                             _disabledDeviceIds.Remove(port.PortNumber);
                             port.IsPortEnabled = true;

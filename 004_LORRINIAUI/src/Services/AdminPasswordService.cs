@@ -32,8 +32,11 @@ namespace LORRINIA.UI.Services
             return Convert.ToHexString(hash).ToLowerInvariant();
         }
 
-        /// <summary>Cifra y guarda el hash de la contraseña usando DPAPI (LocalMachine).</summary>
-        public static void Save(string password)
+        /// <summary>
+        /// Cifra y guarda el hash de la contraseña usando DPAPI (LocalMachine). False si no se pudo
+        /// guardar (permisos, cifrado).
+        /// </summary>
+        public static bool Save(string password)
         {
             try
             {
@@ -42,13 +45,13 @@ namespace LORRINIA.UI.Services
                     Encoding.UTF8.GetBytes(hash),
                     null,
                     DataProtectionScope.LocalMachine);
-                // Write errors are swallowed, so callers cannot tell whether the password was
-                // saved.
                 File.WriteAllBytes(GetFilePath(), encrypted);
+                return true;
             }
             catch (Exception)
             {
-                // Silenciar fallo de escritura (permisos, etc.)
+                // Fallo de escritura o cifrado (permisos, etc.): el llamador lo avisa
+                return false;
             }
         }
 

@@ -21,7 +21,7 @@ namespace LORRINIA.UI.Services
         private static AntiRansomwareService instance;
         /// <summary>
         /// Keyed by PID, so a reused PID inherits the earlier process's history until cleanup
-        /// removes it.
+        /// removes it; a blocked one is replaced once its start time shows another process.
         /// </summary>
         private readonly ConcurrentDictionary<int, ProcessActivityInfo> processActivities;
         /// <summary>
@@ -293,8 +293,8 @@ namespace LORRINIA.UI.Services
                 riskScore += 25;
             }
 
-            // 4. Detectar extensiones sospechosas en renames
-            int suspiciousRenames = processInfo.RenamedFiles.Count(r => IsSuspiciousExtension(Path.GetExtension(r.NewPath)));
+            // 4. Detectar extensiones sospechosas en renames (dentro de la ventana, como las demás señales)
+            int suspiciousRenames = processInfo.RenamedFiles.Count(r => r.Timestamp >= windowStart && IsSuspiciousExtension(Path.GetExtension(r.NewPath)));
             if (suspiciousRenames > 0)
             {
                 Debug.WriteLine($"[ANTI-RANSOMWARE] ⚠️ ALERTA: {suspiciousRenames} renames con extensiones sospechosas!");
@@ -429,6 +429,14 @@ namespace LORRINIA.UI.Services
         /// </summary>
         private ProcessActivityInfo GetOrCreateProcessActivity(int processId, string processName)
         {
+            // A blocked PID now held by a process with another start time was reused: the new
+            // process gets its own record instead of inheriting IsBlocked.
+            if (processActivities.TryGetValue(processId, out var known) && known.IsBlocked
+                && known.ProcessStartTime != null && known.ProcessStartTime != TryGetStartTime(processId))
+            {
+                processActivities.TryRemove(processId, out _);
+            }
+
             // The factory can run more than once under contention, but only one result is stored.
             return processActivities.GetOrAdd(processId, pid =>
             {
@@ -449,11 +457,18 @@ namespace LORRINIA.UI.Services
                     ProcessName = processName,
                     ExecutablePath = exePath,
                     StartTime = DateTime.Now,
+                    ProcessStartTime = TryGetStartTime(pid),
                     LastActivity = DateTime.Now,
                     RiskScore = 0,
                     IsBlocked = false
                 };
             });
+        }
+
+        private static DateTime? TryGetStartTime(int processId)
+        {
+            try { using var process = Process.GetProcessById(processId); return process.StartTime; }
+            catch { return null; }
         }
 
         /// <summary>
