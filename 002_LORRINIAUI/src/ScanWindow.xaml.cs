@@ -148,7 +148,16 @@ namespace LORRINIA.UI
                         // The action dialog opens only when both the INFECTED verdict and a threat
                         // name are present. An INFECTED reply with no name falls through to the
                         // "completed" status.
-                        await HandleInfectedFileAsync(path, result.ThreatName);
+                        // En una carpeta, el archivo infectado es el primero que lista el servicio
+                        // ("ruta (Amenaza)"), no la carpeta
+                        string infectedPath = path;
+                        if (System.IO.Directory.Exists(path) && result.InfectedFiles.Count > 0)
+                        {
+                            infectedPath = result.InfectedFiles[0];
+                            int paren = infectedPath.LastIndexOf(" (");
+                            if (paren > 0 && infectedPath.EndsWith(")")) infectedPath = infectedPath[..paren];
+                        }
+                        await HandleInfectedFileAsync(infectedPath, result.ThreatName);
                     }
                     else
                     {

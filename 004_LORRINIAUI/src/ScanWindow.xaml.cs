@@ -133,7 +133,16 @@ namespace LORRINIA.UI
                     // Si es infectado, mostrar alerta visual y manejar cuarentena
                     if (response.Result == "INFECTED" && !string.IsNullOrEmpty(response.ThreatName))
                     {
-                        await HandleInfectedFileAsync(path, response.ThreatName);
+                        // En una carpeta, el archivo infectado es el primero que lista el servicio
+                        // ("ruta (Amenaza)"), no la carpeta
+                        string infectedPath = path;
+                        if (System.IO.Directory.Exists(path) && response.InfectedFiles.Count > 0)
+                        {
+                            infectedPath = response.InfectedFiles[0];
+                            int paren = infectedPath.LastIndexOf(" (");
+                            if (paren > 0 && infectedPath.EndsWith(")")) infectedPath = infectedPath[..paren];
+                        }
+                        await HandleInfectedFileAsync(infectedPath, response.ThreatName);
                         // Returning here skips the success status below, but the finally block
                         // still runs.
                         return; // El método HandleInfectedFileAsync ya actualiza la UI

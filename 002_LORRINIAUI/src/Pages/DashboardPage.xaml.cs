@@ -183,10 +183,11 @@ namespace LORRINIA.UI.Pages
                 if (savedSettings.Enabled && !RealtimeProtectionService.Instance.IsEnabled)
                 {
                     // Start() may raise StateChanged, which rewrites the checkbox. The flag keeps
-                    // that write from reaching ChkRealtimeProtection_Changed.
+                    // that write from reaching ChkRealtimeProtection_Changed, and is cleared even
+                    // if Start throws.
                     isChangingCheckboxProgrammatically = true;
-                    RealtimeProtectionService.Instance.Start();
-                    isChangingCheckboxProgrammatically = false;
+                    try { RealtimeProtectionService.Instance.Start(); }
+                    finally { isChangingCheckboxProgrammatically = false; }
                     
                     // Aplicar también Anti-Ransomware y HoneypotManager
                     HoneypotManager.Instance.Initialize();

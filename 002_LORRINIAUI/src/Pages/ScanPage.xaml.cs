@@ -18,9 +18,11 @@ public partial class ScanPage : Page
     private Stopwatch scanStopwatch;
     /// <summary>
     /// This is the only guard against overlapping scans. It is cleared in StartScan's finally block
-    /// and also by StopScan.
+    /// only, also after a cancel, once the pending call has returned.
     /// </summary>
     private bool isScanning = false;
+    /// <summary>Set by a user cancel: the pending call's answer is then dropped.</summary>
+    private bool scanCancelled;
     private ObservableCollection<ScanHistoryItem> scanHistory;
 
     public ScanPage()
@@ -133,9 +135,8 @@ public partial class ScanPage : Page
 
             if (result == System.Windows.MessageBoxResult.Yes)
             {
-                // StopScan hides the panel and clears isScanning, but the pending ScanAsync call
-                // keeps running. When it returns, StartScan still shows its results and adds a
-                // history entry.
+                // StopScan hides the panel; the pending ScanAsync call keeps running, and when it
+                // returns StartScan drops its answer (no results, prompt or history).
                 StopScan(true);
             }
         }
@@ -175,6 +176,7 @@ public partial class ScanPage : Page
         {
             // Activar estado de escaneo
             isScanning = true;
+            scanCancelled = false;
 
             ScanProgressPanel.Visibility = System.Windows.Visibility.Visible;
             ScanResultsPanel.Visibility = System.Windows.Visibility.Collapsed;
@@ -199,6 +201,7 @@ public partial class ScanPage : Page
 
             // Realizar escaneo real
             var response = await client.ScanAsync(path);
+            if (scanCancelled) return;
 
             // The stopwatch is stopped before the result is shown, so the reported duration covers
             // only the service call and setup, not the result dialogs.
@@ -277,8 +280,8 @@ public partial class ScanPage : Page
         scanStopwatch.Stop();
         scanTimer.Stop();
 
-        // Liberar estado de escaneo
-        isScanning = false;
+        // El estado de escaneo lo libera StartScan cuando vuelve la llamada pendiente
+        scanCancelled = cancelled;
 
         ScanProgressPanel.Visibility = System.Windows.Visibility.Collapsed;
 
