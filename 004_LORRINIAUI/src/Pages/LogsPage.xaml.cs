@@ -14,6 +14,7 @@ namespace LORRINIA.UI.Pages;
 public partial class LogsPage : Page
 {
     private bool _isLoading;
+    private bool _reloadPending;
     private bool _wasTruncated;
     private const int MaxEntries = 5000;
     private List<LogEntry> _allEntries = new();
@@ -123,9 +124,9 @@ public partial class LogsPage : Page
 
     private async Task LoadLogsAsync()
     {
-        // A reload started while another is running is ignored, so two loads cannot overwrite
-        // _allEntries in turn.
-        if (_isLoading) return;
+        // A reload asked for while another is running waits for it, so two loads cannot
+        // overwrite _allEntries in turn and the last period chosen is the one shown.
+        if (_isLoading) { _reloadPending = true; return; }
         _isLoading = true;
         BtnRefresh.IsEnabled = false;
         TxtUpdated.Text = "Cargando...";
@@ -149,6 +150,7 @@ public partial class LogsPage : Page
 
         BtnRefresh.IsEnabled = true;
         _isLoading = false;
+        if (_reloadPending) { _reloadPending = false; await LoadLogsAsync(); }
     }
 
     // ------------------------------------------------------------------

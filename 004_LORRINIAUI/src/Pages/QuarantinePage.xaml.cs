@@ -37,8 +37,7 @@ public partial class QuarantinePage : Page
             // stay on screen. A failed response still empties the grid.
             quarantineItems.Clear();
 
-            // A success with null Items leaves the list empty and skips UpdateStatistics, so the
-            // totals keep their previous values while the empty panel shows.
+            // A success with null Items leaves the list empty.
             if (response.IsSuccess && response.Items != null)
             {
                 foreach (var item in response.Items)
@@ -62,10 +61,6 @@ public partial class QuarantinePage : Page
                         Size = "N/A" // Size not available in QuarantineItem
                     });
                 }
-
-                // Statistics are refreshed only on success. On failure the header figures keep
-                // their previous values.
-                UpdateStatistics();
             }
             else if (!response.IsSuccess)
             {
@@ -76,8 +71,10 @@ public partial class QuarantinePage : Page
                     System.Windows.MessageBoxImage.Error);
             }
 
-            // This runs after both success and failure, so the grid and the empty panel always
-            // match the current count. It is skipped only when an exception is thrown.
+            // This runs after both success and failure, so the grid, the header figures and the
+            // empty panel always match the current count. It is skipped only when an exception
+            // is thrown.
+            UpdateStatistics();
             UpdateEmptyState();
         }
         catch (Exception ex)

@@ -15,10 +15,10 @@ namespace LORRINIA.UI.Services
     public class AntiRansomwareService
     {
         /// <summary>
-        /// A lazy singleton with no locking; the first access builds the instance and starts the
-        /// cleanup timer.
+        /// A lazy singleton: the first access builds the instance and starts the cleanup timer, and
+        /// Lazy builds only one even when several watcher threads ask at once.
         /// </summary>
-        private static AntiRansomwareService instance;
+        private static readonly Lazy<AntiRansomwareService> instance = new(() => new AntiRansomwareService());
         /// <summary>
         /// Keyed by PID, so a reused PID inherits the earlier process's history until cleanup
         /// removes it; a blocked one is replaced once its start time shows another process.
@@ -51,17 +51,7 @@ namespace LORRINIA.UI.Services
         public event EventHandler<RansomwareThreatDetectedEventArgs> ThreatDetected;
         public event EventHandler<ProcessActivityInfo> ProcessBlocked;
 
-        public static AntiRansomwareService Instance
-        {
-            get
-            {
-                if (instance == null)
-                {
-                    instance = new AntiRansomwareService();
-                }
-                return instance;
-            }
-        }
+        public static AntiRansomwareService Instance => instance.Value;
 
         private AntiRansomwareService()
         {

@@ -322,9 +322,9 @@ namespace LORRINIA.UI.Services
             {
                 // Respaldar documentos, fotos y otros archivos de usuario
                 string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                // Only files under the current user's profile are backed up; the check is a plain
-                // prefix match on the path string.
-                if (!filePath.StartsWith(userProfile, StringComparison.OrdinalIgnoreCase))
+                // Only files under the current user's profile folder are backed up, not those of a
+                // sibling folder whose name merely begins with the same text.
+                if (!filePath.StartsWith(Path.TrimEndingDirectorySeparator(userProfile) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     return false;
                 }

@@ -189,13 +189,16 @@ namespace LORRINIA.UI.Services
             isRunning = false;
             IsEnabled = false;
 
-            // Dispose all file system watchers
-            foreach (var watcher in watchers)
+            // Dispose all file system watchers (under the lock the USB handler adds with)
+            lock (watchers)
             {
-                watcher.EnableRaisingEvents = false;
-                watcher.Dispose();
+                foreach (var watcher in watchers)
+                {
+                    watcher.EnableRaisingEvents = false;
+                    watcher.Dispose();
+                }
+                watchers.Clear();
             }
-            watchers.Clear();
 
             // Cancel background task
             cancellationTokenSource?.Cancel();
@@ -602,9 +605,9 @@ namespace LORRINIA.UI.Services
                     .Where(d => d.DriveType == DriveType.Removable && d.IsReady)
                     .ToList();
 
-                // Every ready removable drive gets a new watcher on each arrival event, including
-                // drives already watched, so a second insertion adds duplicate watchers for the
-                // first drive.
+                // Every ready removable drive gets a new watcher on each arrival event; one that
+                // was watched before (still attached, or removed and inserted again) has its old
+                // watcher replaced, not duplicated.
                 foreach (var drive in drives)
                 {
                     try
@@ -626,9 +629,14 @@ namespace LORRINIA.UI.Services
                         // Add to watchers list
                         lock (watchers) // Thread safety
                         {
-                            // This runs on a thread-pool thread after the await, while Stop
-                            // iterates and clears the list without taking this lock.
-                            watchers.Add(watcher);                            
+                            // Stop may have cleared the list during the wait: no watcher is kept then.
+                            if (!isRunning) { watcher.Dispose(); continue; }
+                            foreach (var old in watchers.Where(w => w.Path == watcher.Path).ToList())
+                            {
+                                old.Dispose();
+                                watchers.Remove(old);
+                            }
+                            watchers.Add(watcher);
                         }
                     }
                     catch (Exception ex)

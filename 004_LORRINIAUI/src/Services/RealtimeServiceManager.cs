@@ -37,7 +37,9 @@ public class RealtimeServiceManager
                     || sc.Status == System.ServiceProcess.ServiceControllerStatus.StartPending;
             }
             catch { }
-            return Process.GetProcessesByName(PROCESS_NAME).Length > 0;
+            var processes = Process.GetProcessesByName(PROCESS_NAME);
+            foreach (var process in processes) process.Dispose();
+            return processes.Length > 0;
         }
     }
 
@@ -65,8 +67,8 @@ public class RealtimeServiceManager
 
     /// <summary>
     /// The service is tried first and the executable is launched only as a fallback. If the service
-    /// is missing, times out, or is in any state other than Stopped or Paused, the code falls
-    /// through to launching the executable directly.
+    /// is missing or is in any state other than Stopped or Paused, the code falls through to
+    /// launching the executable directly.
     /// </summary>
     public async Task<bool> StartAsync()
     {
@@ -79,11 +81,13 @@ public class RealtimeServiceManager
             if (sc.Status == System.ServiceProcess.ServiceControllerStatus.Stopped ||
                 sc.Status == System.ServiceProcess.ServiceControllerStatus.Paused)
             {
-                sc.Start();
-                // WaitForStatus throws on timeout. The catch below turns that into the
-                // direct-launch fallback, so a slow service start can end with a second copy
-                // started from the executable.
-                sc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(15));
+                // A paused service is resumed; Start only applies to a stopped one.
+                if (sc.Status == System.ServiceProcess.ServiceControllerStatus.Paused) sc.Continue();
+                else sc.Start();
+                // A slow start is still the service starting: its timeout returns here instead of
+                // launching a second copy from the executable.
+                try { sc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(15)); }
+                catch (System.ServiceProcess.TimeoutException) { }
                 return sc.Status == System.ServiceProcess.ServiceControllerStatus.Running;
             }
         }
