@@ -97,9 +97,9 @@ public class ProcessBlocker : IDisposable
             // Analizar amenaza (proceso + ETW + YARA)
             var snapshot = ProcessThreatAnalyzer.Evaluate(pid, etwEvent, yaraMatch);
 
-            if (snapshot.Score < 40)
+            if (snapshot.Score < ThreatScoreWeights.AlertOnly)
             {
-                Log.Debug("[Blocker] PID {Pid} score={Score} < {Min} — sin acción", pid, snapshot.Score, 40);
+                Log.Debug("[Blocker] PID {Pid} score={Score} < {Min} — sin acción", pid, snapshot.Score, ThreatScoreWeights.AlertOnly);
                 return;
             }
 
@@ -129,10 +129,10 @@ public class ProcessBlocker : IDisposable
             }
 
             // ── Evidencia fuerte: comportamiento basado en score ──
-            bool immediate = snapshot.IsRansomware || snapshot.Score >= 85;
+            bool immediate = snapshot.IsRansomware || snapshot.Score >= ThreatScoreWeights.KillFast;
 
             // ── Score 40-69 sin ransomware: solo alerta a la GUI, sin grace queue ni kill ─
-            if (!snapshot.IsRansomware && snapshot.Score is >= 40 and < 70)
+            if (!snapshot.IsRansomware && snapshot.Score is >= ThreatScoreWeights.AlertOnly and < ThreatScoreWeights.KillWithGrace)
             {
                 Log.Warning("[Blocker] PID {Pid} ({Name}) score={Score} — ALERTA (sin kill)",
                             pid, procName, snapshot.Score);
@@ -208,7 +208,7 @@ public class ProcessBlocker : IDisposable
             // zero window.
             var graceUsed = eval.Immediate
                 ? GraceImmediate
-                : eval.Snapshot.Score >= 85 ? GraceFast : GraceNormal;
+                : eval.Snapshot.Score >= ThreatScoreWeights.KillFast ? GraceFast : GraceNormal;
 
             // Example: an entry queued at 12:00:00.4 with a 10 s window is first handled at the
             // tick after 12:00:10.4.
@@ -254,7 +254,7 @@ public class ProcessBlocker : IDisposable
 
             // Verificación de identidad: confirmar que el PID corresponde al
             // mismo proceso que aceptamos matar. Si recycled, abortar.
-            using (var process = System.Diagnostics.Process.GetProcessById(snapshot.Pid))
+            using (var process = Process.GetProcessById(snapshot.Pid))
             {
                 // Without an expected start time the identity check is skipped and the kill goes
                 // ahead on the PID alone.
@@ -536,8 +536,8 @@ public static class ProcessThreatAnalyzer
                     }
 
                     // Ruta sospechosa sin firma.
-                    int weight = fragment.Contains("Temp") ? 25 :
-                                 fragment.Contains("Downloads") ? 20 : 15;
+                    int weight = fragment.Contains("Temp") ? ThreatScoreWeights.RunsFromTemp :
+                                 fragment.Contains("Downloads") ? ThreatScoreWeights.RunsFromDownloads : ThreatScoreWeights.RunsFromAppData;
                     score += weight;
                     reasons.Add($"Ejecuta desde ruta sospechosa: {fragment.Trim('\\')}  (+{weight})");
                     break;
@@ -547,8 +547,8 @@ public static class ProcessThreatAnalyzer
             // ── REGLA 2: Firma digital inválida ──────────────────────────
             if (!isSigned)
             {
-                score += 10;
-                reasons.Add(string.IsNullOrEmpty(publisher) ? $"Sin firma digital  (+{10})" : $"Firma no confiable: {publisher}  (+{10})");
+                score += ThreatScoreWeights.NoDigitalSignature;
+                reasons.Add(string.IsNullOrEmpty(publisher) ? $"Sin firma digital  (+{ThreatScoreWeights.NoDigitalSignature})" : $"Firma no confiable: {publisher}  (+{ThreatScoreWeights.NoDigitalSignature})");
             }
         }
 
@@ -558,16 +558,16 @@ public static class ProcessThreatAnalyzer
             var age = DateTime.Now - startTime;
             if (age.TotalSeconds < 60)
             {
-                score += 10;
-                reasons.Add($"Proceso muy reciente (<60s)  (+{10})");
+                score += ThreatScoreWeights.ProcessAgeLt60s;
+                reasons.Add($"Proceso muy reciente (<60s)  (+{ThreatScoreWeights.ProcessAgeLt60s})");
             }
         }
 
         // ── REGLA 4: Padre peligroso ─────────────────────────────────────
         if (!string.IsNullOrEmpty(parentName) && DangerousParents.Contains(parentName))
         {
-            score += 20;
-            reasons.Add($"Padre peligroso: {parentName}  (+{20})");
+            score += ThreatScoreWeights.DangerousParent;
+            reasons.Add($"Padre peligroso: {parentName}  (+{ThreatScoreWeights.DangerousParent})");
         }
 
         // ── REGLA 5: Typosquatting de nombres del sistema ────────────────
@@ -578,8 +578,8 @@ public static class ProcessThreatAnalyzer
             // distance 1 from "svchost" and scores +25. Only the first matching target is counted.
             if (baseName != target && LevenshteinDistance(baseName, target) <= 2)
             {
-                score += 25;
-                reasons.Add($"Nombre imita proceso del sistema '{target}'  " + $"(+{25})");
+                score += ThreatScoreWeights.ImpersonatesSystem;
+                reasons.Add($"Nombre imita proceso del sistema '{target}'  (+{ThreatScoreWeights.ImpersonatesSystem})");
                 break;
             }
         }
@@ -591,10 +591,10 @@ public static class ProcessThreatAnalyzer
             // presence of an ETW event alone counts.
             int etwPts = etwEvent.Severity switch
             {
-                "Critical" => 55,
-                "High" => 40,
-                "Medium" => 25,
-                _ => 10
+                "Critical" => ThreatScoreWeights.EtwSeverityCritical,
+                "High" => ThreatScoreWeights.EtwSeverityHigh,
+                "Medium" => ThreatScoreWeights.EtwSeverityMedium,
+                _ => ThreatScoreWeights.EtwSeverityLow
             };
             score += etwPts;
             reasons.Add($"ETW [{etwEvent.Severity}] {etwEvent.ThreatType}: {etwEvent.Description}  (+{etwPts})");
@@ -603,8 +603,8 @@ public static class ProcessThreatAnalyzer
         // ── REGLA 7: YARA confirmado ─────────────────────────────────────
         if (yaraMatch)
         {
-            score += 40;   // firma BD = malware confirmado
-            reasons.Add($"YARA: firma de malware confirmada  (+{40})");
+            score += ThreatScoreWeights.YaraMatch;   // firma BD = malware confirmado
+            reasons.Add($"YARA: firma de malware confirmada  (+{ThreatScoreWeights.YaraMatch})");
         }
 
         // ── Calcular SHA256 ──────────────────────────────────────────────
@@ -660,12 +660,12 @@ public static class ProcessThreatAnalyzer
                 return true;
 
         // Nombre de fichero con palabras clave de instalador
-        var base_ = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
+        var fileName = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
         // The "_setup" and "_install" checks are already covered by the plain "setup" and
         // "install" substrings.
-        return base_.Contains("setup") || base_.Contains("install") ||
-               base_.Contains("_setup") || base_.Contains("_install") ||
-               base_.EndsWith("installer");
+        return fileName.Contains("setup") || fileName.Contains("install") ||
+               fileName.Contains("_setup") || fileName.Contains("_install") ||
+               fileName.EndsWith("installer");
     }
 
     // ── Levenshtein simple para typosquatting ───────────────────────────

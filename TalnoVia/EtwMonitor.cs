@@ -1,14 +1,7 @@
-using System;
 using System.Collections.Concurrent;
-using System.Threading;
 using System.Security.Principal;
-using Microsoft.Win32;
-using Microsoft.Diagnostics.Tracing.Etlx;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Management;
 using Microsoft.Diagnostics.Tracing;
-using Microsoft.Diagnostics.Tracing.Parsers;
 using Microsoft.Diagnostics.Tracing.Session;
 using Serilog;
 
@@ -71,7 +64,7 @@ public class EtwMonitor : IEtwMonitor, IDisposable
     private ManagementEventWatcher? _shortLivedWatcher;
 
     // GUIDs de proveedores ETW del kernel
-    private static readonly Guid KernelFileProviderGuid   = new("edd08927-9cc4-4e65-b970-c2560fb5c289");
+    private static readonly Guid KernelFileProviderGuid = new("edd08927-9cc4-4e65-b970-c2560fb5c289");
 
     // Nombre de sesión fijo: si el servicio se reinicia y hay sesión huérfana,
     // la podemos detectar y limpiar antes de crear una nueva
@@ -82,7 +75,7 @@ public class EtwMonitor : IEtwMonitor, IDisposable
     public event EventHandler<BehaviorThreatEvent>? ThreatDetected;
 
     // Cache de PID -> nombre de proceso (para correlacionar eventos de archivo/proceso)
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<int, string> _processNames = new();
+    private readonly ConcurrentDictionary<int, string> _processNames = new();
 
     // Snapshot anterior de procesos (Name, Path, ParentPid, CmdLine) para poder emitir stop y
     // para dárselos al analizador de comportamiento sin que el thread de ETW tenga que re-consultar.
@@ -91,7 +84,7 @@ public class EtwMonitor : IEtwMonitor, IDisposable
     /// Replaced wholesale in StartWmiProcessMonitor, so anything holding the old instance would
     /// miss later additions; assignment happens before the polling task starts.
     /// </summary>
-    private System.Collections.Concurrent.ConcurrentDictionary<int, ProcessSnapshot> _knownProcesses = new();
+    private ConcurrentDictionary<int, ProcessSnapshot> _knownProcesses = new();
 
     public EtwMonitor()
     {
@@ -154,7 +147,7 @@ public class EtwMonitor : IEtwMonitor, IDisposable
         var initialProcs = BulkQueryProcesses();
         // Seeding from the snapshot means processes already running at start are never passed to
         // AnalyzeNewProcess.
-        _knownProcesses = new System.Collections.Concurrent.ConcurrentDictionary<int, ProcessSnapshot>(initialProcs);
+        _knownProcesses = new ConcurrentDictionary<int, ProcessSnapshot>(initialProcs);
         Log.Information("🔬 Process Poller activo ({Count} procesos existentes ignorados)", _knownProcesses.Count);
 
         // Proceso-watcher global complementario (cubre procesos muy rápidos que el polling pudo saltarse)
@@ -519,9 +512,9 @@ public class EtwMonitor : IEtwMonitor, IDisposable
     {
         try
         {
-            using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
-            var principal = new System.Security.Principal.WindowsPrincipal(identity);
-            return principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+            using var identity = WindowsIdentity.GetCurrent();
+            var principal = new WindowsPrincipal(identity);
+            return principal.IsInRole(WindowsBuiltInRole.Administrator);
         }
         catch { return false; /* fuera de Windows no hay tokens de Windows */ }
     }

@@ -57,7 +57,7 @@ public class IPCClient : IIPCClient
                 var response = JObject.Parse(responseJson);
                 var status = response["status"]?.ToString();
 
-                var scanResult = new ScanResult
+                return new ScanResult
                 {
                     IsClean = status == "clean",
                     IsThreat = status == "threat",
@@ -67,8 +67,6 @@ public class IPCClient : IIPCClient
                         ? response["error"]?.ToString() ?? "scan error"
                         : null
                 };
-
-                return scanResult;
             }
             catch (TimeoutException)
             {

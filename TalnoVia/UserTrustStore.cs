@@ -1,10 +1,5 @@
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Serilog;
 
 namespace TalnoVia;
@@ -195,7 +190,7 @@ public class UserTrustStore
     private class TrustFileSchema
     {
         public string version { get; set; } = "1.0";
-        public System.Collections.Generic.List<TrustEntryJson> trusted { get; set; } = new();
+        public List<TrustEntryJson> trusted { get; set; } = new();
     }
 
     private class TrustEntryJson

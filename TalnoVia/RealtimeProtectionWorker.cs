@@ -1,5 +1,3 @@
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Configuration;
 using Serilog;
 
 namespace TalnoVia;
@@ -253,7 +251,6 @@ public class RealtimeProtectionWorker : BackgroundService
                     workerId, priority, Path.GetFileName(filePath));
 
                 // Detectar si es un archivo comprimido y usar ArchiveScanner
-                ScanResult scanResult;
                 if (ArchiveScanner.IsArchive(filePath))
                 {
                     var archiveResult = await ArchiveScanner.ScanArchiveAsync(filePath, _ipcClient, stoppingToken);
@@ -278,14 +275,14 @@ public class RealtimeProtectionWorker : BackgroundService
                             source = "archive"
                         });
 
-                        if (_realtimeProtection is RealtimeProtection rpThreat2)
-                        rpThreat2.IncrementThreatsBlocked();
+                        if (_realtimeProtection is RealtimeProtection rp)
+                            rp.IncrementThreatsBlocked();
                     }
                     else
                     {
                         _statusServer.IncrementFilesScanned();
-                        if (_realtimeProtection is RealtimeProtection rpScanned2)
-                        rpScanned2.IncrementFilesScanned();
+                        if (_realtimeProtection is RealtimeProtection rp)
+                            rp.IncrementFilesScanned();
                     }
 
                     // Throttle y continuar
@@ -294,7 +291,7 @@ public class RealtimeProtectionWorker : BackgroundService
                 }
 
                 // Escanear archivo regular
-                scanResult = await _ipcClient.ScanFileAsync(filePath, stoppingToken);
+                var scanResult = await _ipcClient.ScanFileAsync(filePath, stoppingToken);
 
                 // Procesar resultado
                 if (scanResult.IsThreat)
@@ -399,7 +396,7 @@ public class RealtimeProtectionWorker : BackgroundService
     }
 
     /// <summary>
-    /// Procesa eventos ETW detectados por el ETWMonitor.
+    /// Procesa eventos ETW detectados por el EtwMonitor.
     /// Convierte BehaviorThreatEvent a RealtimeEventDto y actualiza la GUI.
     /// </summary>
     private void OnEtwThreatDetected(object? sender, BehaviorThreatEvent evt)

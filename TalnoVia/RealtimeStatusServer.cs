@@ -3,10 +3,8 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
-using System.Security.Cryptography;
 using System.Collections.Concurrent;
 using Serilog;
-using Microsoft.Extensions.Hosting;
 
 namespace TalnoVia;
 
@@ -325,9 +323,9 @@ public class RealtimeStatusServer : IDisposable
         }
     }
 
-    private static string GetStr(System.Text.Json.JsonElement el, string prop)
+    private static string GetStr(JsonElement el, string prop)
     {
-        if (el.TryGetProperty(prop, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String)
+        if (el.TryGetProperty(prop, out var v) && v.ValueKind == JsonValueKind.String)
             return v.GetString() ?? "";
         return "";
     }

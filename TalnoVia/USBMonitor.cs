@@ -1,8 +1,4 @@
-using System;
-using System.IO;
-using System.Linq;
 using System.Management;
-using System.Collections.Generic;
 using Serilog;
 
 namespace TalnoVia;

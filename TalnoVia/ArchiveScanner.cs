@@ -17,7 +17,7 @@ public class ArchiveScanResult
 }
 
 /// <summary>
-/// Escáner v3.0: Examina archivos comprimidos (.zip) extrayéndolos
+/// Examina archivos comprimidos (.zip) extrayéndolos
 /// a un directorio temporal y escaneando cada archivo interno con el motor IPC.
 /// Si se detecta una amenaza dentro del comprimido, se elimina el comprimido completo.
 /// </summary>

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace TalnoVia;
 
 public enum ScanPriority { Low, Medium, High }

@@ -138,14 +138,14 @@ public class BehaviorAnalyzer
         if (!excluded && IsFromSuspiciousPath(processPath))
         {
             bool hasSig = HasAnyValidSignature(processPath);
-            bool isInstalledTemp = IsInstallerTempPath(processPath);
+            bool isInstallerTemp = IsInstallerTempPath(processPath);
 
             // Determinar severidad:
             // 1) Si la ruta parece de instalador (NSIS/Inno Setup/MSI temp dir) → Low (baja confianza)
             // 2) Si tiene cualquier firma (aunque no sea de MS/Google) → Low (podria ser instalador terceros)
             // 3) Solo procesos sin firma alguna desde ruta de temp → High (sospechoso real)
             string severity;
-            if (isInstalledTemp)
+            if (isInstallerTemp)
             {
                 severity = "Low";
                 Log.Information("[BehaviorAnalyzer] {Name} detectado como instalador (patrón de ruta) — severidad reducida", processName);
@@ -159,7 +159,7 @@ public class BehaviorAnalyzer
             if (severity == "Low")
             {
                 Log.Debug("[BehaviorAnalyzer] {Name} — severidad Low, sin evento: looksInstaller={Inst}, signed={Sig}",
-                    processName, isInstalledTemp, hasSig);
+                    processName, isInstallerTemp, hasSig);
                 // Aun asi comprobamos reglas criticas (Office → shell) que tienen prioridad
             }
             else
